@@ -1,0 +1,16 @@
+using System;
+
+namespace AlleLio.Tix
+{
+	/// <summary>
+	/// Summary description for SwitchResponse.
+	/// </summary>
+	[System.Serializable()]
+	public class SwitchResponse
+	{
+		public bool Success;
+		public SwitchResponse()
+		{
+		}
+	}	
+}

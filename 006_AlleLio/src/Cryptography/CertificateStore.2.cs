@@ -1,0 +1,5 @@
+namespace AlleLio.Cryptography
+{
+    using AlleLio.Base;
+    using AlleLio.Cryptography.X509;
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Text;
+using System.Collections;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+
+namespace AlleLio.Mail.Smime
+{
+	/// <summary>
+	/// Description of Emime.
+	/// </summary>
+	public class Emime : MimePart
+	{
+		/// <summary>
+		/// Expects base64 of an encoded EnvelopedCms, as Encrypt produces.
+		/// </summary>
+		public Emime(string base64data)
+		{
+			ContentType = "application/pkcs7-mime";
+			ContentTypeAttributes = new Hashtable();
+			ContentTypeAttributes.Add("smime-type", "enveloped-data");
+			Name = "smime.p7m";
+			FileName = "smime.p7m";
+			ContentTransferEncoding = "base64";
+			ContentDisposition = "attachment";
+			Encoding = Encoding.Unicode;
+			EncodedContent = base64data;
+		}
+
+		/// <summary>
+		/// Null or empty certificate bytes return the part unencrypted. Otherwise the whole part,
+		/// headers included, is encrypted as ASCII bytes for that single recipient.
+		/// </summary>
+		public static MimePart Encrypt(MimePart mimePart, byte[] certificateBytes)
+		{
+			if (mimePart == null) {
+				throw new ArgumentNullException("mimePart");
+			}
+			if (certificateBytes == null || certificateBytes.Length == 0) {
+				return mimePart;
+			}
+
+			X509Certificate2 cert = new X509Certificate2(certificateBytes);
+			EnvelopedCms cms = new EnvelopedCms(new ContentInfo(System.Text.Encoding.ASCII.GetBytes(mimePart.MimePartString)));
+			cms.Encrypt(new CmsRecipient(cert));
+			return new Emime(Convert.ToBase64String(cms.Encode()));
+		}
+	}
+}
