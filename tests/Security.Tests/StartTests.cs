@@ -1,0 +1,26 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void NoCommandListsTheCommands()
+        {
+            var output = new StringWriter();
+            TextWriter old = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal(0, Security.Program.Main(new string[0]));
+            }
+            finally
+            {
+                Console.SetOut(old);
+            }
+            Assert.Contains("usage: Security.exe COMMAND", output.ToString());
+        }
+    }
+}
