@@ -720,8 +720,7 @@ namespace Tallatix.ApplicationFrame.Infrastructure
 			bool found = FindPlausiError(clearWhenFound, out bindingName, out propertyPath, out indexArray, out severity);
 			if (found)
 			{
-				// Unlike the overload with a binding name, replacements are not applied here, so
-				// the check uses the raw property path.
+				propertyPath = ApplyReplacements(bindingName, propertyPath);
 				bool possible = IsSetFocusPossible(bindingName, propertyPath, indexArray);
 				return possible;
 			}
@@ -1334,8 +1333,8 @@ namespace Tallatix.ApplicationFrame.Infrastructure
 		private int _segCountFromBackOfOriginalPropertyPathStartsWithToReplace;
 
 		/// <summary>
-		/// originalPropertyPathStartsWith omits the replaced property. 
-		/// e.g. CreationTime for CreationTime.BaseDate
+		/// originalPropertyPathStartsWith begins with the binding name.
+		/// e.g. Current.CreationTime.BaseDate for CreationTime.BaseDate in the binding Current
 		/// </summary>
 		public string OriginalPropertyPathStartsWith
 		{
@@ -1359,7 +1358,7 @@ namespace Tallatix.ApplicationFrame.Infrastructure
 
 		/// <summary>
 		/// Defines the Replacement of a propertypath (e.g. CreationTime.BaseDate) with a new propertyname (e.g. BaseDate) in a construction like PropertyRelation:
-		/// PropertyRelations.Add ("Aktualisierung", "Datum", new PropertyReplacementAttribute("CreationTime", 2));
+		/// PropertyRelations.Add ("Aktualisierung", "Datum", new PropertyReplacementAttribute("Current.CreationTime.BaseDate", 2));
 		/// </summary>
 		public PropertyReplacementAttribute()
 		{
@@ -1369,7 +1368,7 @@ namespace Tallatix.ApplicationFrame.Infrastructure
 		/// <summary>
 		/// Initializes a new instance of the <see cref="PropertyReplacementAttribute"/> class.
 		/// </summary>
-		/// <param name="originalPropertyPathStartsWith">originalPropertyPathStartsWith omits the replaced property. e.g. CreationTime for CreationTime.BaseDate</param>
+		/// <param name="originalPropertyPathStartsWith">originalPropertyPathStartsWith begins with the binding name. e.g. Current.CreationTime.BaseDate for CreationTime.BaseDate in the binding Current</param>
 		/// <param name="segCountFromBackOfOriginalPropertyPathStartsWithToReplace">counts the number of propertyname segs from back of OriginalPropertyPath1. e.g. 2 for CreationTime.BaseDate</param>
 		public PropertyReplacementAttribute(string originalPropertyPathStartsWith, int segCountFromBackOfOriginalPropertyPathStartsWithToReplace)
 		{

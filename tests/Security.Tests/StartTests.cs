@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using Xunit;
 
+// The commands write to Console.Out, which the tests swap: run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Security.Tests
 {
     public class StartTests

@@ -801,8 +801,7 @@ namespace Tallatix.ApplicationFrame.Infrastructure.PF
 			bool result = FindPlausiError(severe, out bindingName, out propPath, out indexArr, out severity);
 			if (result)
 			{
-				// Unlike the overload that takes a binding name, replacements are not applied
-				// before asking the view.
+				propPath = ApplyReplacements(bindingName, propPath);
 				bool res = IsSetFocusPossible(bindingName, propPath, indexArr);
 				return res;
 			}

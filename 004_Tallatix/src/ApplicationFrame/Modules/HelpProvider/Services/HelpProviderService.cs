@@ -41,7 +41,7 @@ namespace Tallatix.ApplicationFrame.Modules.HelpProvider.Services
                 HelpItem helpItem = HelpProviderParameters.HelpItemDetails[className];
 
                 // Dateiname ist Relativ und setzt sich aus dem Pfad der Hilfedateien, die im Konfigurationsservice hinterlegt sind; zusammen..
-                string helpfilepath = this.ConfigurationService.GetPath("help") + "\\" + helpItem.FilePath;
+                string helpfilepath = System.IO.Path.Combine(this.ConfigurationService.GetPath("help"), helpItem.FilePath);
 
                 // Handle 0 means the help viewer is opened without an owner window.
                 ShowHelp(0, helpfilepath, helpItem.Command, helpItem.Topic);
@@ -61,7 +61,7 @@ namespace Tallatix.ApplicationFrame.Modules.HelpProvider.Services
                     HelpItem helpItem = HelpProviderParameters.HelpItemDetails["defaultHelpfile"];
 
                     // Dateiname ist Relativ und setzt sich aus dem Pfad der Hilfedateien, die im Konfigurationsservice hinterlegt sind; zusammen..
-                    string helpfilepath = this.ConfigurationService.GetPath("help") + "\\" + helpItem.FilePath;
+                    string helpfilepath = System.IO.Path.Combine(this.ConfigurationService.GetPath("help"), helpItem.FilePath);
 
                     ShowHelp(0, helpfilepath, helpItem.Command, helpItem.Topic);
                 }

@@ -1,0 +1,9 @@
+using System;
+
+namespace Tallatix.ApplicationFrame.CompositeUI.SmartParts
+{
+	public interface ISmartPartInfoProvider
+	{
+		ISmartPartInfo GetSmartPartInfo(Type smartPartInfoType);
+	}
+}

@@ -1,0 +1,9 @@
+namespace Tallatix.BusinessComponents.Core.Objects
+{
+	/// <summary>
+	/// Marks a collection of business objects; the plausi search descends into it.
+	/// </summary>
+	public interface IBusinessCollection
+	{
+	}
+}

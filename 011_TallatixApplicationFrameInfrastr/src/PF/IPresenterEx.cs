@@ -1,0 +1,7 @@
+namespace Tallatix.ApplicationFrame.Infrastructure.PF
+{
+	public interface IPresenterEx
+	{
+		ISmartPartViewEx View { get; set; }
+	}
+}

@@ -1,0 +1,9 @@
+namespace Valvavel.Core.Presentation.UniversalDataBinding
+{
+	/// <summary>
+	/// The empty model a presenter starts with.
+	/// </summary>
+	public class DefaultModelBaseEx : IModel
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Valvavel.Core.Presentation.UniversalDataBinding
+{
+	/// <summary>
+	/// Marks a model the bindings can use.
+	/// </summary>
+	public interface IModel
+	{
+	}
+}
