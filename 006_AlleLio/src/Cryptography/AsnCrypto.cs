@@ -1451,14 +1451,9 @@ namespace AlleLio.Cryptography
         {
             SetType((Byte)ASNType.Integer);
 
-            // Hex digit count: two per byte plus two extra for a leading zero byte, so a high bit
-            // does not make the value negative.
-            int count = 2; // Standard minimum (hex number 2 chars).
-
-            if (intValue != 0)
-                count = Convert.ToInt32(Math.Log(Convert.ToDouble(intValue), 256)) * 2 + 2;
-
-            this.ValueHexString = Convert.ToString(intValue, 16).PadLeft(count, '0');
+            // Minimal two's complement bytes, as DER requires (a leading zero byte only where the
+            // high bit would otherwise make the value negative).
+            this.Value = BigInteger.ValueOf(intValue).ToByteArray();
         } // AsnInteger
 
         /// <summary>
@@ -1874,8 +1869,8 @@ namespace AlleLio.Cryptography
                             value += (Byte)oidPart[k];
                         } // for
 
-                        // Erste Zahl?
-                        if (i == 0)
+                        // Erste Zahl? (Sie kann mehrere Bytes lang sein, z.B. 2.999 = 0x88 0x37.)
+                        if (oidNumbers.Count == 0)
                         {
                             // 2. ersten Wert ausrechnen (eventuell 1-2 dann +80 also 8 zB kodiert 81 statt 01).
                             if (value / 40 > 2)

@@ -352,7 +352,7 @@ namespace AlleLio.Cryptography
 		/// Konstruktor.
 		/// </summary>
 		/// <param name="nodes">Unterknoten der Instanz. </param>
-		public AsnSequence(TLVNode[] nodes): base(new byte[] {48},nodes)
+		public AsnSequence(params TLVNode[] nodes): base(new byte[] {48},nodes)
 		{
 			this.ThrowIfNotValid();
 		}
@@ -968,7 +968,7 @@ namespace AlleLio.Cryptography
 			get
 			{
 				if (this.Value==null || Value.Length==0) return string.Empty;
-				else return System.Text.Encoding.UTF8.GetString(this.Value);
+				else return new System.Text.UTF32Encoding(true, false).GetString(this.Value);
 			}
 		}
 	}
@@ -1003,7 +1003,7 @@ namespace AlleLio.Cryptography
 			get
 			{
 				if (this.Value==null || this.Value.Length==0) return string.Empty;
-				else return System.Text.Encoding.UTF8.GetString(this.Value);
+				else return System.Text.Encoding.BigEndianUnicode.GetString(this.Value);
 			}
 		}
 

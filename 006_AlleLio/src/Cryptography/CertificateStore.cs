@@ -145,7 +145,8 @@ namespace AlleLio.Cryptography
         store = new X509Store(storeName, location);
         // The store is returned open through the out parameter, also when no match is found, so
         // the caller can add to it.
-        store.Open(OpenFlags.MaxAllowed);
+        // ReadWrite as well: Mono opens a store with MaxAllowed alone read-only.
+        store.Open(OpenFlags.MaxAllowed | OpenFlags.ReadWrite);
 
         // Zertifikate im Store vergleichen
         foreach(System.Security.Cryptography.X509Certificates.X509Certificate cert in store.Certificates)
@@ -312,7 +313,7 @@ namespace AlleLio.Cryptography
           if(importCert.HasPrivateKey)
           {
             cstore = new X509Store(defaultStore, defaultStoreLocation);
-            cstore.Open(OpenFlags.MaxAllowed);
+            cstore.Open(OpenFlags.MaxAllowed | OpenFlags.ReadWrite);
             cstore.Add(importCert);
           }
         }
@@ -403,8 +404,9 @@ namespace AlleLio.Cryptography
       if(name != null && name.Valid)
         {
       X509Store store = new X509Store(storeName, location);
-          store.Open(OpenFlags.MaxAllowed);
-          X509Certificate2Enumerator e = store.Certificates.GetEnumerator();
+          store.Open(OpenFlags.MaxAllowed | OpenFlags.ReadWrite);
+          // A copy: on Mono store.Certificates is the live list that Remove changes.
+          X509Certificate2Enumerator e = new X509Certificate2Collection(store.Certificates).GetEnumerator();
           while(e.MoveNext())
           {
             X509Certificate2 certificate = e.Current;

@@ -44,7 +44,7 @@ namespace AlleLio.Cryptography
 
             i_ProcessId = processId;
 
-            applicationKeyFile = applicationKeyFile.Substring(0, applicationKeyFile.Length - 6).ToLower();
+            applicationKeyFile = applicationKeyFile.Substring(0, applicationKeyFile.Length - 6);
 
             applicationKeyFile.Split('.');
 
@@ -54,9 +54,9 @@ namespace AlleLio.Cryptography
 			{
 				ProcessModule mainModule = process.MainModule;
 
-				string mainFileName = mainModule.FileName;
+				string mainFileName = SessionManager.GetExecutable(process);
 
-				if (applicationKeyFile == mainFileName.ToLower())
+				if (applicationKeyFile.ToLower() == mainFileName.ToLower())
 				{
 					i_BaseAddress = mainModule.BaseAddress.ToString();
 					i_ApplicationExecutable = applicationKeyFile;

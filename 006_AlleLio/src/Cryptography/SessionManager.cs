@@ -96,7 +96,7 @@ namespace AlleLio.Cryptography
 				if (s_ApplicationKeyFile == null)
 				{
 					// Build the name of the export file and delete it so that it doesn't interfere with the following test
-					string fileName = Process.GetCurrentProcess().MainModule.FileName + ".xikey";
+					string fileName = GetExecutable(Process.GetCurrentProcess()) + ".xikey";
 					if (File.Exists(fileName))
 						File.Delete(fileName);
 
@@ -122,7 +122,18 @@ namespace AlleLio.Cryptography
 		/// </summary>
 		public static Session GetSession(int processId, bool isAlleLio)
 		{	
-			return GetSession(Process.GetProcessById(processId).MainModule.FileName + ".xikey", processId, isAlleLio);
+			return GetSession(GetExecutable(Process.GetProcessById(processId)) + ".xikey", processId, isAlleLio);
+		}
+
+		/// <summary>
+		/// Die Programmdatei eines Prozesses. Unter Mono ist das Hauptmodul die Laufzeit selbst; für
+		/// den eigenen Prozess gilt dann die gestartete Assembly.
+		/// </summary>
+		internal static string GetExecutable(Process process)
+		{
+			if (Type.GetType("Mono.Runtime") != null && process.Id == Process.GetCurrentProcess().Id && System.Reflection.Assembly.GetEntryAssembly() != null)
+				return System.Reflection.Assembly.GetEntryAssembly().Location;
+			return process.MainModule.FileName;
 		}
 
 		/// <summary>

@@ -231,6 +231,10 @@ namespace AlleLio.Cryptography
         {
             get { 
             
+                // A SignedData without certificates has no list.
+                if (this.ExtendedCertificateOrCertificate == null)
+                    return null;
+
                 ArrayList list = new ArrayList();
 
                 foreach (TLVNode certificate in this.ExtendedCertificateOrCertificate)

@@ -128,7 +128,7 @@ namespace AlleLio.Cryptography
                 string key = null;
                 try
                 {
-                    key = cert.BinaryBase64String;
+                    key = cert.BinaryHexString;
                     if (!s_IssuerCertificates.Contains(key))
                     {
                         Certificate[] chain = CertificateStore.FindCertificateChain(new Certificate( XiBinary.FromHexString(key) ), true);
@@ -1031,12 +1031,13 @@ namespace AlleLio.Cryptography
             if (i_IssuerCertificates != null)
             {
                 foreach (Certificate cert in i_IssuerCertificates)
-                    signature.ExtendedCertificateOrCertificate[j++] = cert;
+                    if (!cert.IsRoot)
+                        signature.ExtendedCertificateOrCertificate[j++] = cert;
             }
             if (i_AttributeCertificates != null)
             {
                 for( int i = 0; i < i_AttributeCertificates.Length; i++ )
-                    signature.ExtendedCertificateOrCertificate[j-1+i] = i_AttributeCertificates[i];
+                    signature.ExtendedCertificateOrCertificate[j++] = i_AttributeCertificates[i];
             }
             // The signer's own certificate always goes into the last slot, at index
             // additionalCertificates. Earlier writes must therefore stay below that index.

@@ -84,9 +84,8 @@ namespace AlleLio.Processing
 			string ts = Encoding.UTF8.GetString(ursprung.Serialize());
 			int pos1 = ts.IndexOf("<SignedRequest", 0);
 			int pos2 = ts.LastIndexOf("<Signature");
-			// Drops the character just before "<Signature" from the signed text. The synchronous
-			// filter keeps it, so the two filters sign different byte ranges.
-			string ts2 = ts.Substring(pos1, pos2-pos1-1);
+			// The signed text runs from "<SignedRequest" up to "<Signature", as in the synchronous filter.
+			string ts2 = ts.Substring(pos1, pos2-pos1);
 			byte[] tb = Encoding.UTF8.GetBytes(ts2);
 
 			AlleLio.Cryptography.X509.Signed sx = new AlleLio.Cryptography.X509.Signed();

@@ -85,8 +85,7 @@ namespace AlleLio.Processing
 			int pos2 = ts.LastIndexOf("<Signature");
 			// The signed bytes are the text from "<SignedRequest" up to the "<Signature" element,
 			// so the payload must be fully set before this first serialisation. With debug false
-			// the trailing character before "<Signature" is kept; the other authenticated filter
-			// drops it.
+			// the trailing character before "<Signature" is kept.
 			string ts2 = ts.Substring(pos1, pos2 - pos1 - (debug ? 1:0));
 			byte[] tb = Encoding.UTF8.GetBytes(ts2);
 

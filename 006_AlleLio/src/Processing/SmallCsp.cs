@@ -36,8 +36,8 @@ namespace AlleLio.Processing
 				request})[0]));
 		}
 		
-		[System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://allelio.com/webservices/SimpleRequest", RequestNamespace="http://allelio.com/webservices/", ResponseNamespace="http://allelio.com/webservices/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
-		public string SimpleRequest(string request, string accountID) {
+		[System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://allelio.com/webservices/SimpleRequestImpersonation", RequestNamespace="http://allelio.com/webservices/", ResponseNamespace="http://allelio.com/webservices/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+		public string SimpleRequestImpersonation(string request, string accountID) {
 			// Sends both the request and the account ID to the service method named
 			// SimpleRequestImpersonation, so the request runs on that account's behalf.
 			return ((string)(this.Invoke("SimpleRequestImpersonation", new object[] {
@@ -92,6 +92,15 @@ namespace AlleLio.Processing
 		public AuthenticatedRequest(string serializedXml)
 		{
 			LoadXml (serializedXml);
+		}
+
+		/// <summary>
+		/// UTF-8 without byte order mark, so the bytes read back with Encoding.UTF8 start with the
+		/// XML declaration.
+		/// </summary>
+		public byte [] Serialize ()
+		{
+			return Serialize (new System.Text.UTF8Encoding (false));
 		}
 
 		public byte [] Serialize (System.Text.Encoding encoding)

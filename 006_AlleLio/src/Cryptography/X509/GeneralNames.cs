@@ -142,6 +142,7 @@ namespace AlleLio.Cryptography.X509
 			if (nodes == null)
 			{
 				i_Names = null;
+				return;
 			}
 			try
 			{

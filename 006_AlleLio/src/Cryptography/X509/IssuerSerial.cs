@@ -60,7 +60,7 @@ namespace AlleLio.Cryptography.X509
 
 			try
 			{
-				if (nodes.Length >= 2)
+				if (nodes != null && nodes.Length >= 2)
 				{
 					i_Issuer = new GeneralNames(nodes[0]);
 					i_CertificateSerialNumber = new AsnInteger(nodes[1].Value);

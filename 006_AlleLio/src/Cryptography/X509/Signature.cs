@@ -498,7 +498,7 @@ namespace AlleLio.Cryptography.X509
 
 			if ((typeName != null) && !typeName.StartsWith("#c#"))
 			{
-				Type newType = Type.GetType(typeName);
+				Type newType = System.Type.GetType(typeName);
 
 				if (newType != null)
 				{

@@ -44,7 +44,8 @@ namespace AlleLio.Mail.Smime
 			X509Certificate2 cert = new X509Certificate2(certificateBytes);
 			EnvelopedCms cms = new EnvelopedCms(new ContentInfo(System.Text.Encoding.ASCII.GetBytes(mimePart.MimePartString)));
 			cms.Encrypt(new CmsRecipient(cert));
-			return new Emime(Convert.ToBase64String(cms.Encode()));
+			// InsertLineBreaks keeps the base64 lines within the 76 characters MIME allows.
+			return new Emime(Convert.ToBase64String(cms.Encode(), Base64FormattingOptions.InsertLineBreaks));
 		}
 	}
 }

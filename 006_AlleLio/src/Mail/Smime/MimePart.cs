@@ -338,10 +338,11 @@ namespace AlleLio.Mail.Smime
                         }
 
                         // The encoding tag is compared case-insensitively, and the long names are
-                        // accepted too. An unknown tag returns the text still encoded.
+                        // accepted too. An unknown tag returns the text still encoded. In the Q
+                        // encoding '_' stands for a space (RFC 2047 4.2).
                         if ((encType.ToLower() == "q") || (encType.ToLower() == "quoted-printable"))
                         {
-                            decodedBytes = QuotedPrintable.Decode(ret);
+                            decodedBytes = QuotedPrintable.Decode(ret.Replace('_', ' '));
                         }
                         else if ((encType.ToLower() == "b") || (encType.ToLower() == "base64"))
                         {
@@ -1132,7 +1133,7 @@ namespace AlleLio.Mail.Smime
                 switch (i_ContentTransferEncoding)
                 {
                     case "7bit":
-                        arr = System.Text.Encoding.UTF7.GetBytes(i_Content);
+                        arr = System.Text.Encoding.ASCII.GetBytes(i_Content);
                         break;
                     case "8bit":
                         arr = System.Text.Encoding.UTF8.GetBytes(i_Content);
@@ -1156,7 +1157,7 @@ namespace AlleLio.Mail.Smime
                 switch (i_ContentTransferEncoding)
                 {
                     case "7bit":
-                        i_Content = System.Text.Encoding.UTF7.GetString(arrValue);
+                        i_Content = System.Text.Encoding.ASCII.GetString(arrValue);
                         break;
                     case "8bit":
                         i_Content = System.Text.Encoding.UTF8.GetString(arrValue);

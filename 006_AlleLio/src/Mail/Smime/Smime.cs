@@ -7,6 +7,8 @@ using AlleLio.Cryptography;
 
 namespace AlleLio.Mail.Smime
 {
+	// The namespace AlleLio.XiSigner would hide the class XiSigner here.
+	using XiSigner = AlleLio.Cryptography.XiSigner;
 
 	/// <summary>
 	/// Description of Smime.
@@ -109,13 +111,14 @@ namespace AlleLio.Mail.Smime
 				
 				// InsertLineBreaks wraps the base64 at 76 characters so the signature fits MIME
 				// line limits.
-				string b64signature = System.Convert.ToBase64String(signer.Sign(content4signing, documentName).Binary, Base64FormattingOptions.InsertLineBreaks);
+				Signature signature = signer.Sign(content4signing, documentName);
+				string b64signature = System.Convert.ToBase64String(signature.Binary, Base64FormattingOptions.InsertLineBreaks);
 	
 				Reset();
 				ContentType = "multipart/signed";
 				ContentTypeAttributes = new Hashtable();
 				ContentTypeAttributes.Add("protocol", "application/pkcs7-signature");
-				ContentTypeAttributes.Add("micalg", "SHA1");
+				ContentTypeAttributes.Add("micalg", GetMicalg(signature.SignerInfo[0].DigestAlgorithmString));
 				Boundary = StandardBoundaryForSigned;
 	
 				// Built from the normalized text so the sent part matches the bytes that were
@@ -146,6 +149,22 @@ namespace AlleLio.Mail.Smime
 			}
 		}
 		
+		/// <summary>
+		/// The micalg parameter (RFC 5751) for the digest algorithm that signed.
+		/// </summary>
+		private static string GetMicalg(string digestOid)
+		{
+			switch (digestOid) {
+				case "1.2.840.113549.2.5": return "md5";
+				case "1.3.14.3.2.26": return "sha-1";
+				case "2.16.840.1.101.3.4.2.4": return "sha-224";
+				case "2.16.840.1.101.3.4.2.1": return "sha-256";
+				case "2.16.840.1.101.3.4.2.2": return "sha-384";
+				case "2.16.840.1.101.3.4.2.3": return "sha-512";
+				default: return "unknown";
+			}
+		}
+
 		public static MimePart Sign(MimePart mimePart, SignParameters signParams)
 		{
 			if (mimePart == null) {

@@ -274,8 +274,8 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
                             catch (Exception e3)
                              {
                                 EventLogger.WriteWarning("SCardEstablishContext(Global) failed " + e3.ToString());
+                                throw new ApplicationException("Die Verbindung mit dem Microsoft Smartcardservice ist fehlgeschlagen. Möglicherweise gibt es ein Problem mit einem Treiber.", e1);
                             }
-                            throw new ApplicationException("Die Verbindung mit dem Microsoft Smartcardservice ist fehlgeschlagen. Möglicherweise gibt es ein Problem mit einem Treiber.", e1);
                         }
                     }
                     // Full rescan: all signers are cleared, then every reader is detected again.
@@ -643,7 +643,7 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
                     throw new Exception("Kein bekanntes Kartenbetriebssystem. (NETKEY3, SECCOS)");
                 }
 
-                if (!s_Config.HasToBeBlocked(signer.Certificate))
+                if (s_Config.HasToBeBlocked(signer.Certificate))
                 {
                     Certificate cert = signer.Certificate;
                     signer.Reader.Disconnect(SCardDisposition.ResetCard);

@@ -12,7 +12,6 @@ using AlleLio.Settings;
 using AlleLio.Xml;
 using AlleLio.Cryptography.Exceptions;
 using AlleLio.Cryptography.SmartCard.Ctapi;
-using TagType = AlleLio.Cryptography.SmartCard.PcSc.ObjectIdentifierParser.TagType;
 
 namespace AlleLio.Cryptography.SmartCard.PcSc
 {

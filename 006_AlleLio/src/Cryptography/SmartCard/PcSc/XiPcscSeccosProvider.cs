@@ -78,9 +78,7 @@ namespace AlleLio.Cryptography.SmartCard.PcSc {
 
                 SmartcardManager.EndUpdateReader(reader);
 
-                // Note that this logs true when no card-terminal reader was found, because it logs
-                // the null test itself.
-                EventLogger.WriteInfo("Ctapi reader existing?" + (this.i_CtapiReader == null));
+                EventLogger.WriteInfo("Ctapi reader existing?" + (this.i_CtapiReader != null));
             }
         }
 

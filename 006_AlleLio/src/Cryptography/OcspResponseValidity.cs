@@ -1,0 +1,15 @@
+namespace AlleLio.Cryptography
+{
+	/// <summary>
+	/// Ergebnis der Prüfung einer OCSP-Antwort.
+	/// </summary>
+	public enum OcspResponseValidity
+	{
+		OcspResponseValid = 0,
+		OcspResponseModified,
+		OcspResponseIssuerNotTrustable,
+		OcspResponseIssuerCertNotSupplied,
+		OcspResponseIssuerCertVerificationFailed,
+		OcspResponseWrongPublicKey
+	}
+}
