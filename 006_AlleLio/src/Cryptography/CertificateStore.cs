@@ -188,6 +188,8 @@ namespace AlleLio.Cryptography
     /// </remarks>
     public static bool IsTrustedRoot(Certificate certificate, bool onlyAllelioStore)
     {
+      // Loads the root list, as GetTrustedRoot does, when this is the first store call.
+      UpdateRootsOnline();
       if(onlyAllelioStore)
       {
         return s_RootCertificates.Contains(certificate);

@@ -634,8 +634,9 @@ namespace AlleLio.Cryptography
 				if (RevokedInfo.ChildNodes.Length == 2)
 				{
 					TLVNode rR = RevokedInfo.ChildNodes[1];
-					// The reason is taken from the first content byte only.
-					i_RevocationReason = (CRLReason)rR.Value[0];
+					// rR is the [0] EXPLICIT wrapper; the reason is the first content byte of the
+					// ENUMERATED inside it.
+					i_RevocationReason = (CRLReason)rR.ChildNodes[0].Value[0];
 				}
 			}
 		}

@@ -82,6 +82,7 @@ namespace AlleLio.Cryptography
 			{
 				s_ApplicationKeyFile.Close();
 				File.Delete(s_ApplicationKeyFile.Name);
+				s_ApplicationKeyFile = null;
 			}
 		}
 
@@ -127,12 +128,12 @@ namespace AlleLio.Cryptography
 
 		/// <summary>
 		/// Die Programmdatei eines Prozesses. Unter Mono ist das Hauptmodul die Laufzeit selbst; für
-		/// den eigenen Prozess gilt dann die gestartete Assembly.
+		/// den eigenen Prozess gilt dann die gestartete Programmdatei (erstes Befehlszeilenargument).
 		/// </summary>
 		internal static string GetExecutable(Process process)
 		{
-			if (Type.GetType("Mono.Runtime") != null && process.Id == Process.GetCurrentProcess().Id && System.Reflection.Assembly.GetEntryAssembly() != null)
-				return System.Reflection.Assembly.GetEntryAssembly().Location;
+			if (Type.GetType("Mono.Runtime") != null && process.Id == Process.GetCurrentProcess().Id)
+				return Path.GetFullPath(Environment.GetCommandLineArgs()[0]);
 			return process.MainModule.FileName;
 		}
 

@@ -11,9 +11,8 @@ namespace AlleLio.Cryptography
     public class VerifiedOCSPResponse : OcspResponse
     {
         /// <summary>
-        /// Both fields are only stored by the constructor.
+        /// Only stored by the constructor.
         /// </summary>
-        private OcspResponseValidity i_ResponseValidity;
         private IVerifiedCertificate i_ocspCertificate;
 
         /// <summary>
@@ -26,7 +25,7 @@ namespace AlleLio.Cryptography
                                     IVerifiedCertificate ocspCertificate) : base(ocspResponse)
         {
             this.i_ocspCertificate = ocspCertificate;
-            this.i_ResponseValidity = responseValidity;
+            SetResponseValidity(responseValidity);
         }
 
         /// <summary>

@@ -438,13 +438,19 @@ namespace AlleLio.Cryptography
                             authAttributes = i_Content;
                         }
                         string algOid = DigestAlgorithmString;
-                        if (DsaProvider.VerifySignature(signature, authAttributes, algOid, VerifiedCertificate.SubjectPublicKeyInfo))
+                        if (!DsaProvider.VerifySignature(signature, authAttributes, algOid, VerifiedCertificate.SubjectPublicKeyInfo))
                         {
-				            i_IsUnchanged = IsUnchangedEnum.OK;
+				            i_IsUnchanged = IsUnchangedEnum.NotOK;
+                        }
+                        // As in the RSA branch, the messageDigest attribute must match the content hash.
+                        else if (AuthenticatedAttributes != null && !XiVerifier.VerifyHash(i_Content, AuthenticatedAttributes.MessageDigest, algOid, out digest))
+                        {
+				            i_IsUnchanged = IsUnchangedEnum.NotOK;
+				            i_UnchangedErrorMessage = i_Resources.GetString("VerifiedSignerInfo.DocumentHashError");
                         }
                         else
                         {
-				            i_IsUnchanged = IsUnchangedEnum.NotOK;
+				            i_IsUnchanged = IsUnchangedEnum.OK;
 			            }
 			            return i_IsUnchanged;
                     }
@@ -578,12 +584,15 @@ namespace AlleLio.Cryptography
             get
             {
                 OverallStatusEnum overallStatus = OverallStatusEnum.YetToBeVerified;
-                // Expired and Revoked are final NotOK. Unknown or unchecked states stay
-                // YetToBeVerified, and Supposed counts as OK.
+                // Expired and Revoked, and an OCSP answer revoked or unknown, are final NotOK.
+                // Unchecked states (no OCSP answer, none possible) stay YetToBeVerified, and
+                // Supposed and an OCSP answer good count as OK.
                 switch (AuthenticationStatus)
                 {
                     case AuthenticationStatusEnum.Expired:
                     case AuthenticationStatusEnum.Revoked:
+                    case AuthenticationStatusEnum.OCSPResponseResultRevoked:
+                    case AuthenticationStatusEnum.OCSPResponseResultUnknown:
                         overallStatus = OverallStatusEnum.NotOK;
                         break;
 
@@ -596,6 +605,7 @@ namespace AlleLio.Cryptography
 
                     case AuthenticationStatusEnum.OK:
                     case AuthenticationStatusEnum.Supposed:    
+                    case AuthenticationStatusEnum.OCSPResponseResultGood:
                         overallStatus = OverallStatusEnum.OK;
                         break;
                 }

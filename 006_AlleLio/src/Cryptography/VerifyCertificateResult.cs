@@ -99,11 +99,12 @@ namespace AlleLio.Cryptography
             i_OcspCertificate = result.OcspCertificate;
             i_OcspResponse = result.OcspResponse;
             i_RelevantDate = result.RelevantDate;
-            i_ValidityPeriodOkay = result.ValidityPeriodOkay;
+            // The check fields are copied as they are, so unchecked ones stay unchecked.
+            i_ValidityPeriodOkay = result.i_ValidityPeriodOkay;
             // The error list instance is shared, so later AddError calls on either result are
             // visible in both. Identifier, issuer list and Reoccuring are not copied.
             i_Errors = result.Errors;
-            i_CertificateHashOkay = result.CertificateHashOkay;
+            i_CertificateHashOkay = result.i_CertificateHashOkay;
             i_CertificateTrustable = result.CertificateTrustable;
         }
 

@@ -582,6 +582,10 @@ namespace AlleLio.Cryptography
 							myCertificates.AddRange(otherIssuers);
 					}
 
+					// Sonst das erste passende der mitgegebenen Zertifikate (z.B. die in der Signatur enthaltenen)
+					if(issuerCertificate == null && myCertificates.Count > 0)
+						issuerCertificate = myCertificates[0] as Certificate;
+
 					// Ist noch kein Zertifikat zugewiesen?
 					if(issuerCertificate == null)
 					{
@@ -692,6 +696,13 @@ namespace AlleLio.Cryptography
 							result.SetCertificateTrustable(false);
 						}
 					}
+				}
+
+				// Ein Ausstellerfehler bleibt bestehen; die OCSP-Prüfung unten setzte ihn sonst auf vertrauenswürdig zurück.
+				if(result.CertificateTrustable != null && !(bool) result.CertificateTrustable)
+				{
+					CertificateVerificationCache.Update(certificate, result);
+					return result;
 				}
 				
 				// Soll die OCSP - Antwort auf gültigkeit überprüft werden?

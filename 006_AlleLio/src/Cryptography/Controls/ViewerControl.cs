@@ -14,7 +14,7 @@ namespace AlleLio.Cryptography.Controls
 	/// </summary>
 	public class ViewerControl : OkayCancelControl
 	{
-		private GroupBox i_DocumentGroupBox;
+		private Panel i_DocumentPanel;
 		private Label i_DocumentLabel;
 		private TextBox i_DocumentTextBox;
 		private TextBox i_AttributesTextBox;
@@ -35,7 +35,7 @@ namespace AlleLio.Cryptography.Controls
 		/// </summary>
 		internal void Initialize(PinSession session, string docName, string docType, byte[] data, TLVNode authenticatedAttributes, TLVNode typeParams)
 		{
-			i_DocumentLabel.Text = "Dokument: " + docName + "  (" + docType + ")";
+			i_DocumentLabel.Text = "Zu signierendes Dokument: " + docName + "  (" + docType + ")";
 			i_DocumentTextBox.Text = GetDocumentText(data);
 			if (authenticatedAttributes != null)
 			{
@@ -73,13 +73,13 @@ namespace AlleLio.Cryptography.Controls
 
 		private void InitializeComponent()
 		{
-			this.i_DocumentGroupBox = new GroupBox();
+			this.i_DocumentPanel = new Panel();
 			this.i_DocumentLabel = new Label();
 			this.i_DocumentTextBox = new TextBox();
 			this.i_AttributesTextBox = new TextBox();
 			this.i_CardLimitsControl = new CardLimitsControl();
 			this.i_PinControl = new PinControl();
-			this.i_DocumentGroupBox.SuspendLayout();
+			this.i_DocumentPanel.SuspendLayout();
 			this.SuspendLayout();
 			// 
 			// i_DocumentLabel
@@ -90,19 +90,17 @@ namespace AlleLio.Cryptography.Controls
 			// 
 			// i_DocumentTextBox
 			// 
-			this.i_DocumentTextBox.Dock = DockStyle.Fill;
 			this.i_DocumentTextBox.Multiline = true;
+			this.i_DocumentTextBox.Dock = DockStyle.Fill;
 			this.i_DocumentTextBox.ReadOnly = true;
-			this.i_DocumentTextBox.ScrollBars = ScrollBars.Both;
-			this.i_DocumentTextBox.WordWrap = false;
-			this.i_DocumentTextBox.Font = new Font(FontFamily.GenericMonospace, 9F);
+			this.i_DocumentTextBox.ScrollBars = ScrollBars.Vertical;
 			this.i_DocumentTextBox.Name = "i_DocumentTextBox";
 			// 
 			// i_AttributesTextBox
 			// 
+			this.i_AttributesTextBox.Multiline = true;
 			this.i_AttributesTextBox.Dock = DockStyle.Bottom;
 			this.i_AttributesTextBox.Height = 90;
-			this.i_AttributesTextBox.Multiline = true;
 			this.i_AttributesTextBox.ReadOnly = true;
 			this.i_AttributesTextBox.ScrollBars = ScrollBars.Vertical;
 			this.i_AttributesTextBox.Name = "i_AttributesTextBox";
@@ -112,15 +110,15 @@ namespace AlleLio.Cryptography.Controls
 			this.i_CardLimitsControl.Dock = DockStyle.Bottom;
 			this.i_CardLimitsControl.Name = "i_CardLimitsControl";
 			// 
-			// i_DocumentGroupBox
+			// i_DocumentPanel (a panel, not a group box: Mono gives a Fill text box in a group box
+			// one line of height)
 			// 
-			this.i_DocumentGroupBox.Controls.Add(this.i_DocumentTextBox);
-			this.i_DocumentGroupBox.Controls.Add(this.i_DocumentLabel);
-			this.i_DocumentGroupBox.Controls.Add(this.i_AttributesTextBox);
-			this.i_DocumentGroupBox.Controls.Add(this.i_CardLimitsControl);
-			this.i_DocumentGroupBox.Dock = DockStyle.Fill;
-			this.i_DocumentGroupBox.Name = "i_DocumentGroupBox";
-			this.i_DocumentGroupBox.Text = "Zu signierendes Dokument";
+			this.i_DocumentPanel.Controls.Add(this.i_DocumentTextBox);
+			this.i_DocumentPanel.Controls.Add(this.i_DocumentLabel);
+			this.i_DocumentPanel.Controls.Add(this.i_AttributesTextBox);
+			this.i_DocumentPanel.Controls.Add(this.i_CardLimitsControl);
+			this.i_DocumentPanel.Dock = DockStyle.Fill;
+			this.i_DocumentPanel.Name = "i_DocumentPanel";
 			// 
 			// i_PinControl
 			// 
@@ -131,11 +129,11 @@ namespace AlleLio.Cryptography.Controls
 			// ViewerControl
 			// 
 			this.BackColor = SystemColors.ControlLightLight;
-			this.Controls.Add(this.i_DocumentGroupBox);
+			this.Controls.Add(this.i_DocumentPanel);
 			this.Controls.Add(this.i_PinControl);
 			this.Name = "ViewerControl";
 			this.Size = new Size(792, 516);
-			this.i_DocumentGroupBox.ResumeLayout(false);
+			this.i_DocumentPanel.ResumeLayout(false);
 			this.ResumeLayout(false);
 		}
 	}

@@ -193,12 +193,20 @@ namespace AlleLio.Cryptography.X509
 			if (publicKeyOid == "1.2.840.113549.1.1.1")
 			{
 				//RSA verwendet
-				TLVNode h = TLVNode.Create(RsaProvider.Decrypt(this.EncryptedHash.Value, certificate.SubjectPublicKeyInfo));
+				try
+				{
+					TLVNode h = TLVNode.Create(RsaProvider.Decrypt(this.EncryptedHash.Value, certificate.SubjectPublicKeyInfo));
 
 
-				byte[] computedHash;
+					byte[] computedHash;
 
-				return XiVerifier.VerifyHash(this.ToBeSigned.Binary, h, out computedHash);
+					return XiVerifier.VerifyHash(this.ToBeSigned.Binary, h, out computedHash);
+				}
+				catch(Exception)
+				{
+					// Mit einem fremden Schlüssel ergibt die Entschlüsselung keinen Prüfwert.
+					return false;
+				}
 			}
 			else
 			{

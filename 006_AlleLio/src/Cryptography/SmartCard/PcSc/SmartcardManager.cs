@@ -78,7 +78,8 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
 
         /// <summary>
         /// Uses the same lock as UpdateReader, so a reader update can't run while signers are being
-        /// disposed. Only s_Certificates is cleared; s_Reader keeps its keys.
+        /// disposed. Only s_Certificates is cleared; s_Reader keeps its keys. A later Initialize
+        /// starts the manager again.
         /// </summary>
         public static void Dispose()
         {
@@ -93,6 +94,7 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
                     signer.Dispose();
                 }
                 s_Certificates.Clear();
+                s_Initialized = false;
             }
         }
 
@@ -236,7 +238,7 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
                         // Hide Reader
                         if ( s_ScardResMgr != null && !s_ScardResMgr.Disposed )
                         {
-                            ScardResMgr.Dispose();
+                            s_ScardResMgr.Dispose();
                         }
                     }
                 }
