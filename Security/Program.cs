@@ -37,6 +37,7 @@ namespace Security
         static partial void AddElsterCommands();
         static partial void AddFrameCommands();
         static partial void AddControlCommands();
+        static partial void AddCtapiCommands();
 
         static Program()
         {
@@ -51,6 +52,7 @@ namespace Security
             AddElsterCommands();
             AddFrameCommands();
             AddControlCommands();
+            AddCtapiCommands();
         }
 
         [STAThread]

@@ -283,6 +283,7 @@ namespace Lannetra.Components.ElsterController
                 {
                     Log.Debug("No certificate given");
                     _transmissionCancelled = true;
+                    _authenticator = null;
                     return false;
                 }
 
@@ -295,6 +296,7 @@ namespace Lannetra.Components.ElsterController
 
                     Log.Debug("Not authentified");
                     _transmissionCancelled = true;
+                    _authenticator = null;
                     return false;
                 }
 

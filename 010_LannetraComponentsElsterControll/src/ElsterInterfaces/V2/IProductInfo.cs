@@ -1,0 +1,6 @@
+namespace Lannetra.Components.ElsterInterfaces.V2
+{
+    public interface IProductInfo
+    {
+    }
+}
