@@ -1,0 +1,350 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using AlleLio;
+using AlleLio.Cryptography;
+using AlleLio.Mail.Smime;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// A self-signed signer and a chain root - CA1 - CA2 - leaf, with their PKCS#12 files (3DES, as Mono needs), and a MIME
+    /// message, made once with openssl.
+    /// </summary>
+    public class SigningData : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "signing-" + Guid.NewGuid().ToString("N"));
+
+        public const string Mail = "From: \"Max Muster\" <max@example.org>\r\nTo: erika@example.org\r\n"
+            + "Subject: =?utf-8?Q?Gr=C3=BC=C3=9Fe_aus_K=C3=B6ln?=\r\nDate: Tue, 3 Mar 2015 14:05:09 +0100\r\n"
+            + "MIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"XYZ\"\r\n\r\n"
+            + "--XYZ\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\n"
+            + "Viele Gr=C3=BC=C3=9Fe und ein langer Satz, der =\r\nweich umbrochen wurde.\r\n"
+            + "--XYZ\r\nContent-Type: application/octet-stream; name=\"a.bin\"\r\nContent-Transfer-Encoding: base64\r\n\r\nAAECAwQF\r\n"
+            + "--XYZ\r\nContent-Type: text/plain\r\nContent-Transfer-Encoding: 7bit\r\n\r\na+b~c\\d\r\n--XYZ--\r\n";
+
+        public SigningData()
+        {
+            Directory.CreateDirectory(Dir);
+            File.WriteAllText(this["mail.eml"], Mail);
+            File.WriteAllText(this["data.txt"], "Rechnung 4711");
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout signer.key -out signer.pem -days 30 -subj /C=DE/O=Test/CN=Signing-Test -addext keyUsage=critical,digitalSignature,nonRepudiation,keyEncipherment");
+            Run("openssl", "x509 -in signer.pem -outform DER -out signer.der");
+            Run("openssl", "pkcs12 -export -in signer.pem -inkey signer.key -out signer.p12 -passout pass:geheim -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+            File.WriteAllText(this["chain.ext"], "[ca]\nbasicConstraints=critical,CA:TRUE\nkeyUsage=critical,keyCertSign,cRLSign\n"
+                + "[ee]\nbasicConstraints=critical,CA:FALSE\nkeyUsage=critical,digitalSignature,nonRepudiation\n");
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout root.key -out root.pem -days 30 -subj /O=Test/CN=Signing-Root -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign");
+            Issue("ca1", "root", "ca", 11);
+            Issue("ca2", "ca1", "ca", 12);
+            Issue("leaf", "ca2", "ee", 13);
+            Run("openssl", "pkcs12 -export -in leaf.pem -inkey leaf.key -out leaf.p12 -passout pass:geheim -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+        }
+
+        void Issue(string name, string issuer, string extensions, int serial)
+        {
+            Run("openssl", "req -newkey rsa:2048 -nodes -keyout " + name + ".key -out " + name + ".csr -subj /O=Test/CN=Signing-" + name);
+            Run("openssl", "x509 -req -in " + name + ".csr -CA " + issuer + ".pem -CAkey " + issuer + ".key -set_serial " + serial
+                + " -days 30 -extfile chain.ext -extensions " + extensions + " -out " + name + ".pem");
+        }
+
+        public string this[string name]
+        {
+            get { return Path.Combine(Dir, name); }
+        }
+
+        /// <summary>Runs a program in Dir; with home, as a user whose home (Mono certificate store, isolated storage) is that folder.</summary>
+        public int Run(string file, string arguments, string home = null, bool check = true)
+        {
+            string output;
+            return Run(out output, file, arguments, home, check);
+        }
+
+        public int Run(out string output, string file, string arguments, string home = null, bool check = true)
+        {
+            var info = new ProcessStartInfo(file, arguments)
+            {
+                WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            if (home != null)
+            {
+                info.EnvironmentVariables["HOME"] = home;
+                info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
+                info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            }
+            using (Process process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                output = process.StandardOutput.ReadToEnd() + error.Result;
+                process.WaitForExit();
+                Assert.True(!check || process.ExitCode == 0, file + " " + arguments + ": " + output);
+                return process.ExitCode;
+            }
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Dir, true);
+        }
+    }
+
+    /// <summary>Jobs S1-S5 and X1 and the mail rules they rest on.</summary>
+    public class SigningTests : IClassFixture<SigningData>, IDisposable
+    {
+        readonly SigningData data;
+        /// <summary>Home of the program runs of one test: its own certificate store and signer store.</summary>
+        readonly string home = Path.Combine(Path.GetTempPath(), "signing-home-" + Guid.NewGuid().ToString("N"));
+
+        public SigningTests(SigningData data)
+        {
+            this.data = data;
+            Directory.CreateDirectory(home);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(home, true);
+        }
+
+        /// <summary>Security.exe COMMAND ARGS... in its own process, as a user with the test's home; checks the exit code.</summary>
+        string Security(int exitCode, params string[] args)
+        {
+            string output;
+            // the build folder, not the test runner's shadow copy (which lacks the other assemblies)
+            string exe = new Uri(typeof(Program).Assembly.CodeBase).LocalPath;
+            int result = data.Run(out output, "mono", "\"" + exe + "\" " + string.Join(" ", args), home, false);
+            Assert.True(result == exitCode, string.Join(" ", args) + " exited with " + result + ": " + output);
+            return output;
+        }
+
+        /// <summary>The key as Mono keeps it (certmgr), the certificate through the product's store import.</summary>
+        void InstallSignerKey()
+        {
+            data.Run("certmgr", "-importKey -c -p geheim My signer.p12", home);
+            Security(0, "store", "import", data["signer.pem"]);
+        }
+
+        [Fact]
+        public void StoreImportFindRemove()
+        {
+            Security(1, "store", "find", data["signer.pem"]);
+            Security(0, "store", "import", data["signer.pem"]);
+            Assert.Contains("found: CN=Signing-Test, O=Test, C=DE (without private key)", Security(0, "store", "find", data["signer.der"]));
+            Security(0, "store", "remove", data["signer.pem"]);
+            Security(1, "store", "find", data["signer.pem"]);
+        }
+
+        [Fact]
+        public void InstallP12KeepsOnlyTheCertificateOnMono()
+        {
+            Security(0, "install-p12", data["signer.p12"], "geheim");
+            Assert.Contains("(without private key)", Security(0, "store", "find", data["signer.pem"]));
+            data.Run("certmgr", "-importKey -c -p geheim My signer.p12", home);
+            Assert.Contains("(with private key)", Security(0, "store", "find", data["signer.pem"]));
+            Assert.Contains("Der private Schlüssel des Zertifikats konnte nicht installiert werden.", Security(1, "install-p12", data["signer.p12"], "falsch"));
+        }
+
+        [Fact]
+        public void SignVerifiesWithOpenssl()
+        {
+            InstallSignerKey();
+            string signature = Path.Combine(home, "data.p7s");
+            Assert.Contains("digest: 2.16.840.1.101.3.4.2.1", Security(0, "sign", data["data.txt"], data["signer.pem"], signature));
+            data.Run("openssl", "cms -verify -binary -inform DER -in " + signature + " -content data.txt -CAfile signer.pem -purpose any -out /dev/null");
+        }
+
+        [Fact]
+        public void SignWithoutPrivateKeyGivesTheCodesError()
+        {
+            Security(0, "store", "import", data["signer.pem"]);
+            Assert.Contains("NoPrivateKeyException: Sie sind nicht im Besitz des privaten Schlüssels von Signing-Test.",
+                Security(1, "sign", data["data.txt"], data["signer.pem"], Path.Combine(home, "data.p7s")));
+        }
+
+        [Fact]
+        public void MimeShowsHeadersPartsAndContents()
+        {
+            string output = Security(0, "mime", data["mail.eml"]);
+            Assert.Contains("Subject: Grüße aus Köln", output);
+            Assert.Contains("= 2015-03-03 13:05:09 UTC", output);
+            Assert.Contains("multipart/mixed; 3 parts", output);
+            Assert.Contains("| Viele Grüße und ein langer Satz, der weich umbrochen wurde.", output);
+            Assert.Contains("application/octet-stream; name=a.bin; base64; 6 bytes", output);
+            // 7bit is ASCII: '+', '~' and '\' stay as they are
+            Assert.Contains("text/plain; 7bit; 7 bytes", output);
+            Assert.Contains("| a+b~c\\d", output);
+        }
+
+        [Fact]
+        public void SmimeSignVerifiesWithOpenssl()
+        {
+            InstallSignerKey();
+            string signed = Path.Combine(home, "signed.eml");
+            Assert.Contains("multipart/signed; micalg=sha-256", Security(0, "smime-sign", data["mail.eml"], data["signer.pem"], signed));
+            string output;
+            data.Run(out output, "openssl", "smime -verify -in " + signed + " -CAfile signer.pem -purpose any");
+            Assert.Contains("Content-Type: multipart/mixed; boundary=\"XYZ\"", output);
+        }
+
+        [Fact]
+        public void SmimeEncryptDecryptsWithOpenssl()
+        {
+            string encrypted = Path.Combine(home, "mail.p7m");
+            Assert.Contains("(application/pkcs7-mime)", Security(0, "smime-encrypt", data["mail.eml"], data["signer.pem"], encrypted));
+            string decrypted = Path.Combine(home, "mail.dec");
+            data.Run("openssl", "smime -decrypt -in " + encrypted + " -recip signer.pem -inkey signer.key -out " + decrypted);
+            // EnvelopedCms (.NET and Mono alike) encrypts id-data content as a DER OCTET STRING: 04 82 length, then the message
+            byte[] content = File.ReadAllBytes(decrypted);
+            Assert.Equal(new byte[] { 0x04, 0x82, (byte)(SigningData.Mail.Length >> 8), (byte)SigningData.Mail.Length }, new byte[] { content[0], content[1], content[2], content[3] });
+            Assert.Equal(SigningData.Mail, Encoding.ASCII.GetString(content, 4, content.Length - 4));
+        }
+
+        [Fact]
+        public void SignerStoreKeepsCertificatesAndTixAcrossRuns()
+        {
+            Assert.Contains("added: Land: DE; Organisation: Test; Name (CN): Signing-Test (1 authorised)", Security(0, "signer-store", "add", data["signer.pem"]));
+            Security(0, "signer-store", "tix");
+            Assert.Contains("tix: 2", Security(0, "signer-store", "tix"));
+            string output = Security(0, "signer-store", "list");
+            Assert.Contains("authorised: Land: DE; Organisation: Test; Name (CN): Signing-Test", output);
+            Assert.Contains("tix: 2", output);
+            Security(0, "signer-store", "remove", data["signer.pem"]);
+            Assert.DoesNotContain("authorised:", Security(0, "signer-store", "list"));
+        }
+
+        /// <summary>
+        /// The trust lists of the store's data path (signed with the test master key of the verification tests) hold root, CA1
+        /// and CA2: the signature carries the issuers nearest first, then the signer, and not the root.
+        /// </summary>
+        [Fact]
+        public void SignatureCarriesTheChainNearestIssuerFirst()
+        {
+            string store = AppManager.GetCustomAllUsersApplicationDataPath("AlleLio", "Certificates");
+            string[] lists = { "xiroots.xic", "xicas.xic", "xiroots.xic.bak", "xicas.xic.bak" };
+            byte[][] kept = lists.Select(name => File.Exists(Path.Combine(store, name)) ? File.ReadAllBytes(Path.Combine(store, name)) : null).ToArray();
+            try
+            {
+                WriteList(store, "xiroots.xic", "root.pem");
+                WriteList(store, "xicas.xic", "ca1.pem", "ca2.pem");
+                data.Run("certmgr", "-importKey -c -p geheim My leaf.p12", home);
+                Security(0, "store", "import", data["leaf.pem"]);
+                string signature = Path.Combine(home, "data.p7s");
+                Security(0, "sign", data["data.txt"], data["leaf.pem"], signature);
+                Assert.Equal(new[] { "Signing-ca2", "Signing-ca1", "Signing-leaf" },
+                    new Signature(File.ReadAllBytes(signature)).Certificates.Select(c => c.SubjectName.CommonNameString).ToArray());
+                data.Run("openssl", "cms -verify -binary -inform DER -in " + signature + " -content data.txt -CAfile root.pem -purpose any -out /dev/null");
+            }
+            finally
+            {
+                for (int i = 0; i < lists.Length; i++)
+                {
+                    if (kept[i] != null)
+                        File.WriteAllBytes(Path.Combine(store, lists[i]), kept[i]);
+                    else
+                        File.Delete(Path.Combine(store, lists[i]));
+                }
+            }
+        }
+
+        /// <summary>A signed certificate list as CertificateStore reads it, signed with the test master key.</summary>
+        void WriteList(string store, string name, params string[] certificates)
+        {
+            var list = new SignedCertificateList();
+            list.UnsignedCertificateList = new AsnSequence(new AsnInteger(1), new AsnSet(certificates.Select(c => (TLVNode)new Certificate(data[c])).ToArray()));
+            list.AlgorithmIdentifier = new AsnSequence(new AsnObjectIdentifier("1.2.840.113549.1.1.11"), new AsnNull());
+            File.WriteAllBytes(Path.Combine(home, name + ".tbs"), list.ToBeSigned.Binary);
+            data.Run("openssl", "dgst -sha256 -sign \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Verify", "master.key")
+                + "\" -out " + Path.Combine(home, name + ".sig") + " " + Path.Combine(home, name + ".tbs"));
+            list.EncryptedHash = new AsnBitString(new byte[] { 0 }.Concat(File.ReadAllBytes(Path.Combine(home, name + ".sig"))).ToArray());
+            File.WriteAllBytes(Path.Combine(store, name), list.Binary);
+        }
+
+        [Theory]
+        [InlineData(76, 300, false)]
+        [InlineData(56, 120, false)]
+        [InlineData(76, 300, true)]
+        public void QuotedPrintableLinesStayWithinTheLimitAndDecodeBack(int lineLength, int count, bool formatted)
+        {
+            // umlauts (=C3=xx), blanks, '=' and a blank before each hard line break
+            var text = new StringBuilder();
+            for (int i = 0; i < count; i++)
+                text.Append(i % 37 == 36 ? " \r\n" : i % 5 == 0 ? "ä" : i % 7 == 0 ? "= " : "x");
+            byte[] bytes = Encoding.UTF8.GetBytes(text.ToString());
+            string encoded = formatted ? QuotedPrintable.EncodeFormatted(bytes) : QuotedPrintable.Encode(bytes, lineLength);
+            string[] lines = encoded.Split(new[] { "\r\n" }, StringSplitOptions.None);
+            foreach (string line in lines)
+            {
+                Assert.True(line.Length <= lineLength, "too long: " + line);
+                Assert.False(line.EndsWith(" "), "blank at line end: " + line);
+            }
+            // the body form keeps line breaks (the blank before them encoded), the raw form encodes them
+            Assert.Contains(formatted ? "=20\r\n" : "=20=0D=0A", encoded);
+            // an "=XX" split by a soft break would not decode back
+            Assert.Equal(bytes, QuotedPrintable.Decode(encoded));
+        }
+
+        [Theory]
+        [InlineData("a=\r\nb", "ab")]
+        [InlineData("a=\nb", "ab")]
+        [InlineData("a= \t\r\nb", "ab")]
+        [InlineData("a  \r\nb", "a\r\nb")]
+        [InlineData("=3d=3D=e4", "==\u00e4")]
+        [InlineData("a=x", "a=x")]
+        public void QuotedPrintableDecodesSoftBreaksAndTransportBlanks(string encoded, string decoded)
+        {
+            Assert.Equal(decoded, QuotedPrintable.Decode(encoded, Encoding.GetEncoding("iso-8859-1")));
+        }
+
+        [Theory]
+        [InlineData("=?utf-8?Q?Gr=C3=BC=C3=9Fe_aus_K=C3=B6ln?=", "Grüße aus Köln")]
+        [InlineData("=?ISO-8859-1?q?Andr=E9?=", "André")]
+        [InlineData("=?utf-8?B?R3LDvMOfZQ==?=", "Grüße")]
+        [InlineData("=?utf-8?B?R3LDvA==?==?utf-8?B?w59l?=", "Grüße")]
+        [InlineData("Plain subject", "Plain subject")]
+        [InlineData("=?unknown-charset?Q?x?=", "=?unknown-charset?Q?x?=")]
+        public void EncodedWordsDecode(string word, string text)
+        {
+            Assert.Equal(text, MimePart.FromEncodedWord(word));
+        }
+
+        [Theory]
+        [InlineData("quoted-printable")]
+        [InlineData("base64")]
+        public void LongEncodedSubjectsFoldAndComeBack(string encoding)
+        {
+            // a one-byte charset: each encoded word is decoded on its own
+            string subject = "Rechnung Nr. 4711 über 1.234,56 EUR für Straßenbau = bitte prüfen? Danke_und_Grüße";
+            var mail = new MimePart();
+            mail.SetSubject(subject, "iso-8859-1", encoding);
+            foreach (string line in mail.GetHeaderFieldValue("Subject").Split(new[] { "\r\n" }, StringSplitOptions.None))
+                Assert.True(line.Length <= 75, "encoded word too long: " + line);
+            Assert.Equal(subject, new MimePart(mail.MimePartString).Subject);
+        }
+
+        [Theory]
+        [InlineData("Tue, 3 Mar 2015 14:05:09 +0100", "2015-03-03 13:05:09")]
+        [InlineData("03 Mar 15 14:05:09 +0100", "2015-03-03 13:05:09")]
+        [InlineData("Mon, 09 Feb 2015 23:30:00 -0500", "2015-02-10 04:30:00")]
+        [InlineData("9 Feb 2015 08:00:00 +0000", "2015-02-09 08:00:00")]
+        public void Rfc822DatesParse(string date, string utc)
+        {
+            Assert.Equal(utc, MimePart.FromRfc822Date(date).ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss"));
+            var mail = new MimePart("Date: " + date + "\r\n\r\nx");
+            Assert.Equal(utc, mail.Date.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss"));
+        }
+
+        [Fact]
+        public void DateHeaderRoundTripsAndOtherTextIsNoDate()
+        {
+            DateTime time = new DateTime(2015, 3, 3, 13, 5, 9, DateTimeKind.Utc);
+            var mail = new MimePart();
+            mail.Date = time;
+            Assert.Equal("Tue, 3 Mar 2015 13:05:09 GMT", mail.DateString);
+            Assert.Equal(time, new MimePart(mail.MimePartString).Date.ToUniversalTime());
+            Assert.Throws<Exception>(() => MimePart.FromRfc822Date("gestern"));
+            Assert.Equal(DateTime.MinValue, new MimePart("Date: gestern\r\n\r\nx").Date);
+        }
+    }
+}
