@@ -80,14 +80,15 @@ namespace Tallatix.DevXPress.CustomControls
             // custom property grid service
             m_customPropertyGridService = new SimplePropertyGridService(this);
 
-            // get _gridView field via reflection
+            // get _gridView field via reflection (Mono's PropertyGrid has neither field and asks no
+            // IUIService, so there the custom service is not hooked in)
             FieldInfo gridViewField = typeof(System.Windows.Forms.PropertyGrid).GetField("gridView", BindingFlags.NonPublic | BindingFlags.Instance);
 
             // get _serviceProvider from _gridView via reflection
-            FieldInfo serviceProviderField = gridViewField.FieldType.GetField("serviceProvider", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo serviceProviderField = gridViewField?.FieldType.GetField("serviceProvider", BindingFlags.NonPublic | BindingFlags.Instance);
 
             // set SimplePropertyGrid's _gridView _serviceProvider to custom service provider
-            serviceProviderField.SetValue(gridViewField.GetValue(this), m_customPropertyGridService);
+            serviceProviderField?.SetValue(gridViewField.GetValue(this), m_customPropertyGridService);
 
         }
         #endregion Constructor
@@ -121,7 +122,7 @@ namespace Tallatix.DevXPress.CustomControls
         /// <summary>
         /// tabType is ignored; every tab created is a SimplePropertyTab.
         /// </summary>
-        protected PropertyTab CreatePropertyTab(Type tabType)
+        protected override PropertyTab CreatePropertyTab(Type tabType)
         {
             return new SimplePropertyTab();
         }

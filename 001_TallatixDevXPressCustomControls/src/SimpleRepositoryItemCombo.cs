@@ -197,6 +197,7 @@ namespace Tallatix.DevXPress.CustomControls
             {
                 this._view.FocusedRowChanged -= new FocusedRowChangedEventHandler(this.View_FocusedRowChanged);
                 this._view = null;
+                this._initView = false;
             }
         }
 
