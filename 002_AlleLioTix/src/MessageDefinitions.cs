@@ -9,7 +9,9 @@ namespace AlleLio.Tix
     {
         Simple,
         AccountID,
-        TransportException
+        TransportException,
+        // A reply from the Tix server is a DataWithException package, so RESPONSE reads it as one.
+        RESPONSE = TransportException
     }
 
     /// <summary>

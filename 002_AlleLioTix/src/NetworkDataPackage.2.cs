@@ -138,10 +138,10 @@ namespace AlleLio.Tix
 			this.i_Signed = this.CreateSignedFromObject(o);
 		}
 
-		public NetworkDataPackage(object userdata, Exception ex)
+		public NetworkDataPackage(object userdata, Exception ex, string AccountID = null)
 		{
 			this.i_Userdata = userdata;
-			this.i_AccountID = this.i_AccountID;
+			this.i_AccountID = AccountID;
 			this.i_NetworkDataType = NetworkDataType.TransportException;
 			DataWithException o = new DataWithException();
 			o.PackedException = ex;

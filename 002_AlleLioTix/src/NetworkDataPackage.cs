@@ -147,10 +147,10 @@ namespace AlleLio.Tix
 			this.i_Signed = this.CreateSignedFromObject(data);
 		}
 
-		public NetworkDataPackageAsnXml(object userdata, Exception ex)
+		public NetworkDataPackageAsnXml(object userdata, Exception ex, string AccountID = null)
 		{
 			this.i_Userdata = userdata;
-			this.i_AccountID = this.i_AccountID;
+			this.i_AccountID = AccountID;
 			this.i_NetworkDataType = NetworkDataType.TransportException;
 			ExceptionXML eXml = new ExceptionXML();
 			eXml.ExceptionObject = ex;

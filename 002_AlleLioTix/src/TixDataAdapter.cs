@@ -72,6 +72,7 @@ namespace AlleLio.Tix
         /// </summary>
         public TixBookingsDataSet GetTixBookings_V_1_0_0_0(string l_AccountID)
         {
+            this.i_TixBookingsDataSet.Clear();
             // OLE DB binds "?" placeholders by position, so the name "AccountID" is only used to
             // find the parameter in the collection.
             this.TixProtocolOleDbDataAdapter.SelectCommand.Parameters["AccountID"].Value = l_AccountID;
@@ -88,6 +89,7 @@ namespace AlleLio.Tix
         {
             #region load farten DataSet
 
+            this.i_tixBookingsDataSet_V_1_1_0_0.Clear();
             this.TixProtocolOleDbDataAdapter_V_1_1_0_0.SelectCommand.Parameters["AccountID"].Value = l_AccountID;
             this.TixProtocolOleDbDataAdapter_V_1_1_0_0.Fill(this.i_tixBookingsDataSet_V_1_1_0_0);
 

@@ -23,6 +23,9 @@ using AlleLio.Tix.XiTixService;
 
 namespace AlleLio.Tix
 {
+	// The namespace AlleLio.XiSigner would hide the class XiSigner here.
+	using XiSigner = AlleLio.Cryptography.XiSigner;
+
 	public class AccountClient
 	{
 		#region Account Handling
