@@ -22,18 +22,7 @@ namespace Security.Tests
         [Fact]
         public void U1to3_controls_command_opens_and_closes_the_example()
         {
-            StringWriter output = new StringWriter();
-            TextWriter old = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                Assert.Equal(0, Program.Main(new[] { "controls", "1" }));
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            Assert.Contains("rows: 5, focused: Anna Berg (Einkauf), filter: ", output.ToString());
+            Assert.Contains("rows: 5, focused: Anna Berg (Einkauf), filter: ", TestSupport.Run(0, "controls", "1"));
         }
 
         [Fact]

@@ -1,58 +1,33 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text;
 using AlleLio;
 using AlleLio.Base;
 using AlleLio.Cryptography;
 using Xunit;
+using static Security.Tests.TestSupport;
 
 namespace Security.Tests
 {
     /// <summary>Certificates and CMS signatures made once with openssl for CryptoTests.</summary>
-    public class CryptoData : IDisposable
+    public class CryptoData : TestFolder
     {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "crypto-" + Guid.NewGuid().ToString("N"));
-
-        public CryptoData()
+        public CryptoData() : base("crypto")
         {
-            Directory.CreateDirectory(Dir);
-            File.WriteAllText(Path.Combine(Dir, "ee.ext"), "keyUsage=critical,nonRepudiation\nbasicConstraints=critical,CA:FALSE\n"
+            File.WriteAllText(this["ee.ext"], "keyUsage=critical,nonRepudiation\nbasicConstraints=critical,CA:FALSE\n"
                 + "subjectAltName=email:max.muster@example.de\nauthorityInfoAccess=OCSP;URI:http://127.0.0.1:18888/ocsp\n"
                 + "crlDistributionPoints=URI:http://127.0.0.1/ca.crl\ncertificatePolicies=1.3.6.1.4.1.99999.1.1\n"
                 + "1.3.6.1.5.5.7.1.3=DER:30:0a:30:08:06:06:04:00:8e:46:01:01\n");
-            File.WriteAllText(Path.Combine(Dir, "data.txt"), "Rechnung 4711");
-            OpenSsl("req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.pem -days 30 -subj /C=DE/O=Test-CA/CN=Test-CA");
-            OpenSsl("req -newkey rsa:2048 -nodes -keyout ee.key -out ee.csr -subj /C=DE/O=Muster-AG/CN=Max-Muster");
-            OpenSsl("x509 -req -in ee.csr -CA ca.pem -CAkey ca.key -set_serial 4711 -days 30 -extfile ee.ext -out ee.pem");
-            OpenSsl("x509 -in ee.pem -outform DER -out ee.der");
-            OpenSsl("cms -sign -binary -md sha256 -outform DER -in data.txt -signer ee.pem -inkey ee.key -certfile ca.pem -out attr.p7s");
-            OpenSsl("cms -sign -binary -md sha256 -outform DER -in data.txt -signer ee.pem -inkey ee.key -noattr -out noattr.p7s");
-            OpenSsl("cms -sign -binary -md sha256 -outform DER -in data.txt -signer ee.pem -inkey ee.key -nocerts -out nocerts.p7s");
-            OpenSsl("genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:1024 -out small.key");
-            OpenSsl("pkey -in small.key -pubout -outform DER -out small.spki");
-            OpenSsl("pkey -in ee.key -pubout -outform DER -out ee.spki");
-        }
-
-        public string this[string name]
-        {
-            get { return Path.Combine(Dir, name); }
-        }
-
-        void OpenSsl(string arguments)
-        {
-            var info = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardError = true };
-            using (Process process = Process.Start(info))
-            {
-                string error = process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                Assert.True(process.ExitCode == 0, "openssl " + arguments + ": " + error);
-            }
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(Dir, true);
+            File.WriteAllText(this["data.txt"], "Rechnung 4711");
+            MakeCertificate("ca", "/C=DE/O=Test-CA/CN=Test-CA");
+            MakeCertificate("ee", "/C=DE/O=Muster-AG/CN=Max-Muster", "-set_serial 4711 -extfile ee.ext", "ca");
+            Run(0, "openssl", "x509 -in ee.pem -outform DER -out ee.der");
+            Run(0, "openssl", "cms -sign -binary -md sha256 -outform DER -in data.txt -signer ee.pem -inkey ee.key -certfile ca.pem -out attr.p7s");
+            Run(0, "openssl", "cms -sign -binary -md sha256 -outform DER -in data.txt -signer ee.pem -inkey ee.key -noattr -out noattr.p7s");
+            Run(0, "openssl", "cms -sign -binary -md sha256 -outform DER -in data.txt -signer ee.pem -inkey ee.key -nocerts -out nocerts.p7s");
+            Run(0, "openssl", "genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:1024 -out small.key");
+            Run(0, "openssl", "pkey -in small.key -pubout -outform DER -out small.spki");
+            Run(0, "openssl", "pkey -in ee.key -pubout -outform DER -out ee.spki");
         }
     }
 
@@ -64,26 +39,6 @@ namespace Security.Tests
         public CryptoTests(CryptoData data)
         {
             this.data = data;
-        }
-
-        static int Run(out string output, out string error, params string[] args)
-        {
-            var outWriter = new StringWriter();
-            var errorWriter = new StringWriter();
-            TextWriter oldOut = Console.Out, oldError = Console.Error;
-            Console.SetOut(outWriter);
-            Console.SetError(errorWriter);
-            try
-            {
-                return Program.Main(args);
-            }
-            finally
-            {
-                Console.SetOut(oldOut);
-                Console.SetError(oldError);
-                output = outWriter.ToString();
-                error = errorWriter.ToString();
-            }
         }
 
         [Theory]

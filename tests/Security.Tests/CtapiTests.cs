@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,6 +8,7 @@ using AlleLio.Base;
 using AlleLio.Cryptography.SmartCard.Ctapi;
 using AlleLio.Cryptography.SmartCard.PcSc;
 using Xunit;
+using static Security.Tests.TestSupport;
 
 namespace Security.Tests
 {
@@ -23,24 +23,6 @@ namespace Security.Tests
         public CtapiTests(SmartcardHost host)
         {
             this.host = host;
-        }
-
-        static int Run(out string output, params string[] args)
-        {
-            var writer = new StringWriter();
-            TextWriter oldOut = Console.Out, oldError = Console.Error;
-            Console.SetOut(writer);
-            Console.SetError(writer);
-            try
-            {
-                return Program.Main(args);
-            }
-            finally
-            {
-                Console.SetOut(oldOut);
-                Console.SetError(oldError);
-                output = writer.ToString();
-            }
         }
 
         [Fact]
@@ -66,12 +48,7 @@ namespace Security.Tests
         {
             host.InsertCard();
             if (!File.Exists(host["other.pem"]))
-                using (Process openssl = Process.Start(new ProcessStartInfo("openssl", "req -x509 -newkey rsa:1024 -nodes -keyout other.key -out other.pem -subj /CN=Other")
-                    { WorkingDirectory = host.Dir, UseShellExecute = false, RedirectStandardError = true }))
-                {
-                    openssl.StandardError.ReadToEnd();
-                    openssl.WaitForExit();
-                }
+                host.MakeCertificate("other", "/CN=Other");
             Environment.SetEnvironmentVariable("CTAPI_PINPAD", pad);
             try
             {

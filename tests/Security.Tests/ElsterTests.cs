@@ -14,6 +14,7 @@ using Lannetra.Components.ElsterDataServerUtilities;
 using Lannetra.Components.ElsterInternals;
 using Lannetra.Components.ElsterUiLibrary;
 using Xunit;
+using static Security.Tests.TestSupport;
 
 namespace Security.Tests
 {
@@ -27,10 +28,12 @@ namespace Security.Tests
         const string G2 = "22222222-2222-2222-2222-222222222222";
         const string Pin = "123456";
 
-        readonly string data = Path.Combine(Path.GetTempPath(), "elster-" + Guid.NewGuid().ToString("N"));
+        readonly TestFolder folder = new TestFolder("elster");
+        readonly string data;
 
         public ElsterTests()
         {
+            data = folder.Dir;
             Directory.CreateDirectory(Path.Combine(data, "Elster"));
             Options.EricPath = Path.GetDirectoryName(new Uri(typeof(Program).Assembly.CodeBase).LocalPath);
             Options.IsElstamPinSetTemporarily = false;
@@ -38,7 +41,7 @@ namespace Security.Tests
 
         public void Dispose()
         {
-            Directory.Delete(data, true);
+            folder.Dispose();
         }
 
         // ---------------------------------------------------------------- data
@@ -55,20 +58,10 @@ namespace Security.Tests
             var keyStore = Path.Combine(data, "cert.pfx");
             if (!File.Exists(keyStore))
             {
-                Openssl("req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=Muster");
-                Openssl("pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:" + Pin);
+                folder.MakeCertificate("cert", "/CN=Muster");
+                folder.Run(0, "openssl", "pkcs12 -export -in cert.pem -inkey cert.key -out cert.pfx -passout pass:" + Pin);
             }
             Write("Config/Elster.xml", "<ElsterConfig><SoftwareCertificate>" + keyStore + "</SoftwareCertificate>" + extra + "</ElsterConfig>");
-        }
-
-        void Openssl(string args)
-        {
-            using (var p = Process.Start(new ProcessStartInfo("openssl", args) { WorkingDirectory = data, UseShellExecute = false, RedirectStandardError = true }))
-            {
-                p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.Equal(0, p.ExitCode);
-            }
         }
 
         /// <summary>A waiting send case; nutzdaten go into the ELSTER XML.</summary>
@@ -84,22 +77,6 @@ namespace Security.Tests
         XElement Row(string file)
         {
             return XElement.Load(Path.Combine(data, "Elster", file));
-        }
-
-        string Run(params string[] args)
-        {
-            var output = new StringWriter();
-            TextWriter old = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                Assert.Equal(0, Program.Main(args));
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            return output.ToString();
         }
 
         // ---------------------------------------------------------------- driving the dialogs
@@ -200,11 +177,11 @@ namespace Security.Tests
             Write("ElsterInfo.xml", "<ElsterInfo TaxType=\"Lohn\"><Company Nr=\"1\" Guid=\"" + G1 + "\"/></ElsterInfo>");
             Write("TaxData/lg/" + G1 + ".xml", "<ElsterTaxData><RealData><Steuernummer>9198011310010</Steuernummer></RealData></ElsterTaxData>");
 
-            Assert.Equal("1 companies\n" + G1 + "\n", Run("elster-companies", data, "lg").Replace("\r", ""));
-            Assert.Contains("Steuernummer = 9198011310010", Run("elster-field", data, "LG", G1, "Steuernummer"));
-            Assert.Contains("Kz81 = 1000", Run("elster-field", data, "lg", G1, "Kz81", "1000"));
-            Assert.Equal("<Steuernummer>9198011310010</Steuernummer><Kz81>1000</Kz81>", Run("elster-taxdata", data, "lg", G1).Trim());
-            Assert.Contains(": valid", Run("elster-cert-valid", data, "lg"));
+            Assert.Equal("1 companies\n" + G1 + "\n", Run(0, "elster-companies", data, "lg").Replace("\r", ""));
+            Assert.Contains("Steuernummer = 9198011310010", Run(0, "elster-field", data, "LG", G1, "Steuernummer"));
+            Assert.Contains("Kz81 = 1000", Run(0, "elster-field", data, "lg", G1, "Kz81", "1000"));
+            Assert.Equal("<Steuernummer>9198011310010</Steuernummer><Kz81>1000</Kz81>", Run(0, "elster-taxdata", data, "lg", G1).Trim());
+            Assert.Contains(": valid", Run(0, "elster-cert-valid", data, "lg"));
         }
 
         /// <summary>Null only when neither list exists; unparsable entries are skipped, duplicates kept.</summary>
@@ -252,7 +229,7 @@ namespace Security.Tests
             SendCase("aaaaaaaa-0000-0000-0000-000000000001", "Umsatzsteuer", "<Steuernummer>9198011310010</Steuernummer>");
             string lines = null;
 
-            var output = WithDriver(() => Run("elster-transmit", "lg", data), () =>
+            var output = WithDriver(() => Run(0, "elster-transmit", "lg", data), () =>
                 {
                     EnterPin("654321");
                     WaitFor<PinDialog>(d => Find<Label>(d, "errorLabel").Text != "");
@@ -296,7 +273,7 @@ namespace Security.Tests
             SendCase("aaaaaaaa-0000-0000-0000-000000000001", "Umsatzsteuer", "");
 
             // the message box's caption is the embedded resource string
-            var output = WithDriver(() => Run("elster-transmit", "lg", data), () =>
+            var output = WithDriver(() => Run(0, "elster-transmit", "lg", data), () =>
                 {
                     EnterPin(Pin);
                     Press(WaitFor<ProxyDialog>(), "cancelButton");
@@ -314,7 +291,7 @@ namespace Security.Tests
             Write("Config/Elster.xml", "<ElsterConfig/>");
             SendCase("aaaaaaaa-0000-0000-0000-000000000001", "Umsatzsteuer", "");
 
-            WithDriver(() => Run("elster-transmit", "lg", data), () =>
+            WithDriver(() => Run(0, "elster-transmit", "lg", data), () =>
                 {
                     var config = WaitFor<ElsterConfigDialog>();
                     OnForm(config, () => Find<TextBox>(config, "keyStoreTextBox").Text = Path.Combine(data, "cert.pfx"));
@@ -331,14 +308,14 @@ namespace Security.Tests
         {
             Config();
             SendCase("aaaaaaaa-0000-0000-0000-000000000001", "Umsatzsteuer", "");
-            WithDriver(() => Run("elster-transmit", "lg", data), () =>
+            WithDriver(() => Run(0, "elster-transmit", "lg", data), () =>
                 {
                     EnterPin(Pin, true);
                     CloseTransmission();
                 });
             Assert.Equal(Pin, (string)Row("Config/Elster.xml").Element("Pin"));
 
-            var output = WithDriver(() => Run("elster-transmit", "lg", data, "--outbox"), () => Assert.Contains("610101278", CloseTransmission()));
+            var output = WithDriver(() => Run(0, "elster-transmit", "lg", data, "--outbox"), () => Assert.Contains("610101278", CloseTransmission()));
             Assert.Contains("from the outbox", output);
         }
 
@@ -354,7 +331,7 @@ namespace Security.Tests
             Write("Falcon.xml", "<Falcon><Material>alt</Material></Falcon>");
             SendCase("bbbbbbbb-0000-0000-0000-000000000001", "ElsterRequestMaterial", Ticket);
 
-            var output = WithDriver(() => Run("elstam", "lg", data, "bbbbbbbb-0000-0000-0000-000000000001"), () =>
+            var output = WithDriver(() => Run(0, "elstam", "lg", data, "bbbbbbbb-0000-0000-0000-000000000001"), () =>
                 {
                     EnterPin(Pin);
                     CloseTransmission();

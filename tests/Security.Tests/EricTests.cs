@@ -38,20 +38,9 @@ namespace Security.Tests
 
         string Run(int exit, params string[] args)
         {
-            var output = new StringWriter();
-            TextWriter old = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                var all = new List<string> { "eric", dir };
-                all.AddRange(args);
-                Assert.Equal(exit, Program.Main(all.ToArray()));
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            return output.ToString();
+            var all = new List<string> { "eric", dir };
+            all.AddRange(args);
+            return TestSupport.Run(exit, all.ToArray());
         }
 
         EricNativeBindings Bindings()

@@ -10,27 +10,12 @@ using Tallatix.HelpProvider;
 using Valvavel.Core.Presentation.UniversalDataBinding;
 using Security.FrameExample;
 using Xunit;
+using static Security.Tests.TestSupport;
 
 namespace Security.Tests
 {
     public class FrameTests
     {
-        static string Run(int expectedExitCode, params string[] args)
-        {
-            var output = new StringWriter();
-            TextWriter old = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                Assert.Equal(expectedExitCode, Security.Program.Main(args));
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            return output.ToString();
-        }
-
         // A1: a mapped screen opens its topic; an unknown one warns and opens the default help.
         [Theory]
         [InlineData("Security.FrameExample.ExampleView", "topic 10)", false)]
@@ -55,16 +40,8 @@ namespace Security.Tests
         [Fact]
         public void SessionInitLoadsTheFragmentsFolder()
         {
-            string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Security.exe");
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fragments"));
-            var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + program + "\" session-init") { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var process = System.Diagnostics.Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                Assert.Contains("session initialized: True", output);
-                Assert.Equal(0, process.ExitCode);
-            }
+            Assert.Contains("session initialized: True", Spawn(0, null, null, "session-init"));
         }
 
         // A3

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -20,14 +19,13 @@ namespace Security.Tests
     /// program runs with client "c1"'s key and a second key "other" in its Mono store (certmgr, as DESIGN.md says),
     /// and the service's own key. The clients run in their own processes (Security.exe).
     /// </summary>
-    public class ServicesFixture : IDisposable
+    public class ServicesFixture : TestFolder
     {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "tix-" + Guid.NewGuid().ToString("N"));
         public readonly Servers.Server Server;
         public readonly string Url;
         public readonly Certificate Client, Other, Service;
 
-        public ServicesFixture()
+        public ServicesFixture() : base("tix")
         {
             Directory.CreateDirectory(Path.Combine(Dir, "home"));
             Client = StoredKey("client", "Tix Client");
@@ -41,11 +39,6 @@ namespace Security.Tests
             Server.Start();
         }
 
-        public string this[string name]
-        {
-            get { return Path.Combine(Dir, name); }
-        }
-
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -55,69 +48,32 @@ namespace Security.Tests
             return port;
         }
 
-        /// <summary>
-        /// Mono's store loses an RSA key whose parts are a byte short (one key in about 50): such a key is made anew.
-        /// </summary>
         void MakeKey(string name, string cn)
         {
-            do
-                Run(0, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout " + name + ".key -out " + name + ".pem -days 30 -subj \"/O=Test/CN=" + cn + "\"");
-            while (!FullLength(this[name + ".key"]));
+            MakeCertificate(name, "\"/O=Test/CN=" + cn + "\"");
             Run(0, "openssl", "x509 -in " + name + ".pem -outform DER -out " + name + ".cer");
-            Run(0, "openssl", "pkcs12 -export -in " + name + ".pem -inkey " + name + ".key -out " + name + ".p12 -passout pass:geheim -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
-        }
-
-        static bool FullLength(string keyFile)
-        {
-            object key;
-            using (var reader = new StreamReader(keyFile))
-                key = new Org.BouncyCastle.OpenSsl.PemReader(reader).ReadObject();
-            var rsa = (Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)(key is Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair
-                ? ((Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)key).Private : key);
-            return rsa.Exponent.BitLength > 2040 && new[] { rsa.P, rsa.Q, rsa.DP, rsa.DQ, rsa.QInv }.All(n => n.BitLength > 1016);
+            Pkcs12(name);
         }
 
         /// <summary>Key and certificate into the program's store, CurrentUser\My.</summary>
         Certificate StoredKey(string name, string cn)
         {
             MakeKey(name, cn);
-            Run(0, "certmgr", "-add -c My " + name + ".cer");
-            Run(0, "certmgr", "-importKey -c -p geheim My " + name + ".p12");
+            Run(0, "certmgr", "-add -c My " + name + ".cer", this["home"]);
+            Run(0, "certmgr", "-importKey -c -p geheim My " + name + ".p12", this["home"]);
             return new Certificate(this[name + ".cer"]);
         }
 
-        /// <summary>Runs a program in Dir, with the fixture's home, and checks its exit code (negative: any but 0); gives stdout and stderr.</summary>
-        public string Run(int exitCode, string file, string arguments)
-        {
-            var info = new ProcessStartInfo(file, arguments)
-            {
-                WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            };
-            info.EnvironmentVariables["HOME"] = this["home"];
-            info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(this["home"], ".config");
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process process = Process.Start(info))
-            {
-                var error = process.StandardError.ReadToEndAsync();
-                string output = process.StandardOutput.ReadToEnd() + error.Result;
-                process.WaitForExit();
-                Assert.True(exitCode < 0 ? process.ExitCode != 0 : exitCode == process.ExitCode, file + " " + arguments + " exited with " + process.ExitCode + ": " + output);
-                return output;
-            }
-        }
-
-        /// <summary>Security.exe COMMAND ARGS... in its own process.</summary>
+        /// <summary>Security.exe COMMAND ARGS... in its own process, with the fixture's home.</summary>
         public string Security(int exitCode, params string[] args)
         {
-            // the build folder, not the test runner's shadow copy
-            string exe = new Uri(typeof(Program).Assembly.CodeBase).LocalPath;
-            return Run(exitCode, "mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
+            return TestSupport.Spawn(exitCode, Dir, this["home"], args);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Server.Stop();
-            Directory.Delete(Dir, true);
+            base.Dispose();
         }
     }
 

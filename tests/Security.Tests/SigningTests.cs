@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -14,10 +13,8 @@ namespace Security.Tests
     /// A self-signed signer and a chain root - CA1 - CA2 - leaf, with their PKCS#12 files (3DES, as Mono needs), and a MIME
     /// message, made once with openssl.
     /// </summary>
-    public class SigningData : IDisposable
+    public class SigningData : TestFolder
     {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "signing-" + Guid.NewGuid().ToString("N"));
-
         public const string Mail = "From: \"Max Muster\" <max@example.org>\r\nTo: erika@example.org\r\n"
             + "Subject: =?utf-8?Q?Gr=C3=BC=C3=9Fe_aus_K=C3=B6ln?=\r\nDate: Tue, 3 Mar 2015 14:05:09 +0100\r\n"
             + "MIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"XYZ\"\r\n\r\n"
@@ -26,67 +23,20 @@ namespace Security.Tests
             + "--XYZ\r\nContent-Type: application/octet-stream; name=\"a.bin\"\r\nContent-Transfer-Encoding: base64\r\n\r\nAAECAwQF\r\n"
             + "--XYZ\r\nContent-Type: text/plain\r\nContent-Transfer-Encoding: 7bit\r\n\r\na+b~c\\d\r\n--XYZ--\r\n";
 
-        public SigningData()
+        public SigningData() : base("signing")
         {
-            Directory.CreateDirectory(Dir);
             File.WriteAllText(this["mail.eml"], Mail);
             File.WriteAllText(this["data.txt"], "Rechnung 4711");
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout signer.key -out signer.pem -days 30 -subj /C=DE/O=Test/CN=Signing-Test -addext keyUsage=critical,digitalSignature,nonRepudiation,keyEncipherment");
-            Run("openssl", "x509 -in signer.pem -outform DER -out signer.der");
-            Run("openssl", "pkcs12 -export -in signer.pem -inkey signer.key -out signer.p12 -passout pass:geheim -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+            MakeCertificate("signer", "/C=DE/O=Test/CN=Signing-Test", "-addext keyUsage=critical,digitalSignature,nonRepudiation,keyEncipherment");
+            Run(0, "openssl", "x509 -in signer.pem -outform DER -out signer.der");
+            Pkcs12("signer");
             File.WriteAllText(this["chain.ext"], "[ca]\nbasicConstraints=critical,CA:TRUE\nkeyUsage=critical,keyCertSign,cRLSign\n"
                 + "[ee]\nbasicConstraints=critical,CA:FALSE\nkeyUsage=critical,digitalSignature,nonRepudiation\n");
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout root.key -out root.pem -days 30 -subj /O=Test/CN=Signing-Root -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign");
-            Issue("ca1", "root", "ca", 11);
-            Issue("ca2", "ca1", "ca", 12);
-            Issue("leaf", "ca2", "ee", 13);
-            Run("openssl", "pkcs12 -export -in leaf.pem -inkey leaf.key -out leaf.p12 -passout pass:geheim -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
-        }
-
-        void Issue(string name, string issuer, string extensions, int serial)
-        {
-            Run("openssl", "req -newkey rsa:2048 -nodes -keyout " + name + ".key -out " + name + ".csr -subj /O=Test/CN=Signing-" + name);
-            Run("openssl", "x509 -req -in " + name + ".csr -CA " + issuer + ".pem -CAkey " + issuer + ".key -set_serial " + serial
-                + " -days 30 -extfile chain.ext -extensions " + extensions + " -out " + name + ".pem");
-        }
-
-        public string this[string name]
-        {
-            get { return Path.Combine(Dir, name); }
-        }
-
-        /// <summary>Runs a program in Dir; with home, as a user whose home (Mono certificate store, isolated storage) is that folder.</summary>
-        public int Run(string file, string arguments, string home = null, bool check = true)
-        {
-            string output;
-            return Run(out output, file, arguments, home, check);
-        }
-
-        public int Run(out string output, string file, string arguments, string home = null, bool check = true)
-        {
-            var info = new ProcessStartInfo(file, arguments)
-            {
-                WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            };
-            if (home != null)
-            {
-                info.EnvironmentVariables["HOME"] = home;
-                info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
-                info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            }
-            using (Process process = Process.Start(info))
-            {
-                var error = process.StandardError.ReadToEndAsync();
-                output = process.StandardOutput.ReadToEnd() + error.Result;
-                process.WaitForExit();
-                Assert.True(!check || process.ExitCode == 0, file + " " + arguments + ": " + output);
-                return process.ExitCode;
-            }
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(Dir, true);
+            MakeCertificate("root", "/O=Test/CN=Signing-Root", "-addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign");
+            MakeCertificate("ca1", "/O=Test/CN=Signing-ca1", "-set_serial 11 -extfile chain.ext -extensions ca", "root");
+            MakeCertificate("ca2", "/O=Test/CN=Signing-ca2", "-set_serial 12 -extfile chain.ext -extensions ca", "ca1");
+            MakeCertificate("leaf", "/O=Test/CN=Signing-leaf", "-set_serial 13 -extfile chain.ext -extensions ee", "ca2");
+            Pkcs12("leaf");
         }
     }
 
@@ -111,18 +61,13 @@ namespace Security.Tests
         /// <summary>Security.exe COMMAND ARGS... in its own process, as a user with the test's home; checks the exit code.</summary>
         string Security(int exitCode, params string[] args)
         {
-            string output;
-            // the build folder, not the test runner's shadow copy (which lacks the other assemblies)
-            string exe = new Uri(typeof(Program).Assembly.CodeBase).LocalPath;
-            int result = data.Run(out output, "mono", "\"" + exe + "\" " + string.Join(" ", args), home, false);
-            Assert.True(result == exitCode, string.Join(" ", args) + " exited with " + result + ": " + output);
-            return output;
+            return TestSupport.Spawn(exitCode, data.Dir, home, args);
         }
 
         /// <summary>The key as Mono keeps it (certmgr), the certificate through the product's store import.</summary>
         void InstallSignerKey()
         {
-            data.Run("certmgr", "-importKey -c -p geheim My signer.p12", home);
+            data.Run(0, "certmgr", "-importKey -c -p geheim My signer.p12", home);
             Security(0, "store", "import", data["signer.pem"]);
         }
 
@@ -141,7 +86,7 @@ namespace Security.Tests
         {
             Security(0, "install-p12", data["signer.p12"], "geheim");
             Assert.Contains("(without private key)", Security(0, "store", "find", data["signer.pem"]));
-            data.Run("certmgr", "-importKey -c -p geheim My signer.p12", home);
+            data.Run(0, "certmgr", "-importKey -c -p geheim My signer.p12", home);
             Assert.Contains("(with private key)", Security(0, "store", "find", data["signer.pem"]));
             Assert.Contains("Der private Schlüssel des Zertifikats konnte nicht installiert werden.", Security(1, "install-p12", data["signer.p12"], "falsch"));
         }
@@ -152,7 +97,7 @@ namespace Security.Tests
             InstallSignerKey();
             string signature = Path.Combine(home, "data.p7s");
             Assert.Contains("digest: 2.16.840.1.101.3.4.2.1", Security(0, "sign", data["data.txt"], data["signer.pem"], signature));
-            data.Run("openssl", "cms -verify -binary -inform DER -in " + signature + " -content data.txt -CAfile signer.pem -purpose any -out /dev/null");
+            data.Run(0, "openssl", "cms -verify -binary -inform DER -in " + signature + " -content data.txt -CAfile signer.pem -purpose any -out /dev/null");
         }
 
         [Fact]
@@ -183,8 +128,7 @@ namespace Security.Tests
             InstallSignerKey();
             string signed = Path.Combine(home, "signed.eml");
             Assert.Contains("multipart/signed; micalg=sha-256", Security(0, "smime-sign", data["mail.eml"], data["signer.pem"], signed));
-            string output;
-            data.Run(out output, "openssl", "smime -verify -in " + signed + " -CAfile signer.pem -purpose any");
+            string output = data.Run(0, "openssl", "smime -verify -in " + signed + " -CAfile signer.pem -purpose any");
             Assert.Contains("Content-Type: multipart/mixed; boundary=\"XYZ\"", output);
         }
 
@@ -194,7 +138,7 @@ namespace Security.Tests
             string encrypted = Path.Combine(home, "mail.p7m");
             Assert.Contains("(application/pkcs7-mime)", Security(0, "smime-encrypt", data["mail.eml"], data["signer.pem"], encrypted));
             string decrypted = Path.Combine(home, "mail.dec");
-            data.Run("openssl", "smime -decrypt -in " + encrypted + " -recip signer.pem -inkey signer.key -out " + decrypted);
+            data.Run(0, "openssl", "smime -decrypt -in " + encrypted + " -recip signer.pem -inkey signer.key -out " + decrypted);
             // EnvelopedCms (.NET and Mono alike) encrypts id-data content as a DER OCTET STRING: 04 82 length, then the message
             byte[] content = File.ReadAllBytes(decrypted);
             Assert.Equal(new byte[] { 0x04, 0x82, (byte)(SigningData.Mail.Length >> 8), (byte)SigningData.Mail.Length }, new byte[] { content[0], content[1], content[2], content[3] });
@@ -221,44 +165,19 @@ namespace Security.Tests
         [Fact]
         public void SignatureCarriesTheChainNearestIssuerFirst()
         {
-            string store = AppManager.GetCustomAllUsersApplicationDataPath("AlleLio", "Certificates");
-            string[] lists = { "xiroots.xic", "xicas.xic", "xiroots.xic.bak", "xicas.xic.bak" };
-            byte[][] kept = lists.Select(name => File.Exists(Path.Combine(store, name)) ? File.ReadAllBytes(Path.Combine(store, name)) : null).ToArray();
-            try
+            // Security.exe runs with MONO_IOMAP: it reads the lists at "/"
+            using (var lists = new StoreLists(AppManager.GetCustomAllUsersApplicationDataPath("AlleLio", "Certificates") + "/"))
             {
-                WriteList(store, "xiroots.xic", "root.pem");
-                WriteList(store, "xicas.xic", "ca1.pem", "ca2.pem");
-                data.Run("certmgr", "-importKey -c -p geheim My leaf.p12", home);
+                lists.Write(data, "xiroots.xic", "root.pem");
+                lists.Write(data, "xicas.xic", "ca1.pem", "ca2.pem");
+                data.Run(0, "certmgr", "-importKey -c -p geheim My leaf.p12", home);
                 Security(0, "store", "import", data["leaf.pem"]);
                 string signature = Path.Combine(home, "data.p7s");
                 Security(0, "sign", data["data.txt"], data["leaf.pem"], signature);
                 Assert.Equal(new[] { "Signing-ca2", "Signing-ca1", "Signing-leaf" },
                     new Signature(File.ReadAllBytes(signature)).Certificates.Select(c => c.SubjectName.CommonNameString).ToArray());
-                data.Run("openssl", "cms -verify -binary -inform DER -in " + signature + " -content data.txt -CAfile root.pem -purpose any -out /dev/null");
+                data.Run(0, "openssl", "cms -verify -binary -inform DER -in " + signature + " -content data.txt -CAfile root.pem -purpose any -out /dev/null");
             }
-            finally
-            {
-                for (int i = 0; i < lists.Length; i++)
-                {
-                    if (kept[i] != null)
-                        File.WriteAllBytes(Path.Combine(store, lists[i]), kept[i]);
-                    else
-                        File.Delete(Path.Combine(store, lists[i]));
-                }
-            }
-        }
-
-        /// <summary>A signed certificate list as CertificateStore reads it, signed with the test master key.</summary>
-        void WriteList(string store, string name, params string[] certificates)
-        {
-            var list = new SignedCertificateList();
-            list.UnsignedCertificateList = new AsnSequence(new AsnInteger(1), new AsnSet(certificates.Select(c => (TLVNode)new Certificate(data[c])).ToArray()));
-            list.AlgorithmIdentifier = new AsnSequence(new AsnObjectIdentifier("1.2.840.113549.1.1.11"), new AsnNull());
-            File.WriteAllBytes(Path.Combine(home, name + ".tbs"), list.ToBeSigned.Binary);
-            data.Run("openssl", "dgst -sha256 -sign \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Verify", "master.key")
-                + "\" -out " + Path.Combine(home, name + ".sig") + " " + Path.Combine(home, name + ".tbs"));
-            list.EncryptedHash = new AsnBitString(new byte[] { 0 }.Concat(File.ReadAllBytes(Path.Combine(home, name + ".sig"))).ToArray());
-            File.WriteAllBytes(Path.Combine(store, name), list.Binary);
         }
 
         [Theory]

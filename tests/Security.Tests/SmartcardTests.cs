@@ -7,6 +7,7 @@ using System.Threading;
 using AlleLio.Base;
 using AlleLio.Cryptography.SmartCard.PcSc;
 using Xunit;
+using static Security.Tests.TestSupport;
 
 namespace Security.Tests
 {
@@ -16,19 +17,16 @@ namespace Security.Tests
     /// certificate and RSA key made with openssl, PIN 123456. pcscd runs as root; a pcscd already running is used
     /// and left running.
     /// </summary>
-    public class SmartcardHost : IDisposable
+    public class SmartcardHost : TestFolder
     {
         public const string Reader = "Virtual PCD 00 00";
         public const string Pin = "123456";
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "smartcard-" + Guid.NewGuid().ToString("N"));
         Process pcscd, card;
 
-        public SmartcardHost()
+        public SmartcardHost() : base("smartcard")
         {
-            Directory.CreateDirectory(Dir);
-            Exec("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout card.key -out card.pem -days 30 -set_serial 0x5EC0C05 "
-                + "-subj /C=DE/O=Test/CN=Erika-Mustermann -addext keyUsage=critical,nonRepudiation");
-            Exec("mcs", "-out:SeccosCard.exe -r:System.Numerics.dll \"" + Path.Combine(RepositoryRoot(), "stubs", "SeccosCard", "SeccosCard.cs") + "\"");
+            MakeCertificate("card", "/C=DE/O=Test/CN=Erika-Mustermann", "-set_serial 0x5EC0C05 -addext keyUsage=critical,nonRepudiation");
+            Run(0, "mcs", "-out:SeccosCard.exe -r:System.Numerics.dll \"" + Path.Combine(RepositoryRoot(), "stubs", "SeccosCard", "SeccosCard.cs") + "\"");
             File.WriteAllText(this["data.txt"], "Rechnung 4711");
             if (!ReaderListed())
             {
@@ -65,11 +63,6 @@ namespace Security.Tests
         static string RepositoryRoot([CallerFilePath] string source = "")
         {
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source), "..", ".."));
-        }
-
-        public string this[string name]
-        {
-            get { return Path.Combine(Dir, name); }
         }
 
         /// <summary>Starts the card process and waits until PC/SC reports the card in the reader.</summary>
@@ -112,18 +105,7 @@ namespace Security.Tests
             }
         }
 
-        void Exec(string file, string arguments)
-        {
-            var info = new ProcessStartInfo(file, arguments) { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (Process process = Process.Start(info))
-            {
-                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                Assert.True(process.ExitCode == 0, file + " " + arguments + ": " + output);
-            }
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             if (card != null)
             {
@@ -135,7 +117,7 @@ namespace Security.Tests
                 Process.Start("kill", "-TERM " + pcscd.Id).WaitForExit();
                 pcscd.WaitForExit(5000);
             }
-            Directory.Delete(Dir, true);
+            base.Dispose();
         }
     }
 
@@ -147,24 +129,6 @@ namespace Security.Tests
         public SmartcardTests(SmartcardHost host)
         {
             this.host = host;
-        }
-
-        static int Run(out string output, params string[] args)
-        {
-            var writer = new StringWriter();
-            TextWriter oldOut = Console.Out, oldError = Console.Error;
-            Console.SetOut(writer);
-            Console.SetError(writer);
-            try
-            {
-                return Program.Main(args);
-            }
-            finally
-            {
-                Console.SetOut(oldOut);
-                Console.SetError(oldError);
-                output = writer.ToString();
-            }
         }
 
         [Fact]

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Xunit;
 
 // The commands write to Console.Out, which the tests swap: run them one at a time.
@@ -12,18 +10,7 @@ namespace Security.Tests
         [Fact]
         public void NoCommandListsTheCommands()
         {
-            var output = new StringWriter();
-            TextWriter old = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                Assert.Equal(0, Security.Program.Main(new string[0]));
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            Assert.Contains("usage: Security.exe COMMAND", output.ToString());
+            Assert.Contains("usage: Security.exe COMMAND", TestSupport.Run(0));
         }
     }
 }

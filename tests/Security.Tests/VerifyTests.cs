@@ -20,31 +20,17 @@ namespace Security.Tests
     {
         public const int Port = 18931;
         static readonly string Source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Verify");
-        static readonly string Store = AppManager.GetCustomAllUsersApplicationDataPath("AlleLio", "Certificates");
-        static readonly string[] Lists = { "xiroots.xic", "xicas.xic", "xiroots.xic.bak", "xicas.xic.bak" };
-        readonly byte[][] kept = Lists.Select(name => File.Exists(Store + @"\" + name) ? File.ReadAllBytes(Store + @"\" + name) : null).ToArray();
+        readonly StoreLists lists = new StoreLists(AppManager.GetCustomAllUsersApplicationDataPath("AlleLio", "Certificates") + @"\");
         readonly Process[] responders;
 
         public VerifyData() : base("verify")
         {
             Run(0, "sh", "\"" + Path.Combine(Source, "make-pki.sh") + "\" " + Dir + " " + Port);
             File.WriteAllText(this["tampered.txt"], File.ReadAllText(this["data.txt"]).Replace("119", "911"));
-            WriteList("xiroots.xic", "root.pem");
-            WriteList("xicas.xic", "sub.pem");
+            lists.Write(this, "xiroots.xic", "root.pem");
+            lists.Write(this, "xicas.xic", "sub.pem");
             ReloadStore();
             responders = new[] { Responder(Port, "sub.pem", "sub.key"), Responder(Port + 1, "responder.pem", "other.key") };
-        }
-
-        /// <summary>A signed certificate list (gaps §8) with the given certificates, where CertificateStore reads it.</summary>
-        void WriteList(string name, params string[] certificates)
-        {
-            var list = new SignedCertificateList();
-            list.UnsignedCertificateList = new AsnSequence(new AsnInteger(1), new AsnSet(certificates.Select(c => (TLVNode)new Certificate(this[c])).ToArray()));
-            list.AlgorithmIdentifier = new AsnSequence(new AsnObjectIdentifier("1.2.840.113549.1.1.11"), new AsnNull());
-            File.WriteAllBytes(this[name + ".tbs"], list.ToBeSigned.Binary);
-            Run(0, "openssl", "dgst -sha256 -sign \"" + Path.Combine(Source, "master.key") + "\" -out " + name + ".sig " + name + ".tbs");
-            list.EncryptedHash = new AsnBitString(new byte[] { 0 }.Concat(File.ReadAllBytes(this[name + ".sig"])).ToArray());
-            File.WriteAllBytes(Store + @"\" + name, list.Binary);
         }
 
         /// <summary>The lists are read at most once a day: let the next store call read them again.</summary>
@@ -75,13 +61,7 @@ namespace Security.Tests
                     responder.Kill();
                 responder.WaitForExit();
             }
-            for (int i = 0; i < Lists.Length; i++)
-            {
-                if (kept[i] != null)
-                    File.WriteAllBytes(Store + @"\" + Lists[i], kept[i]);
-                else
-                    File.Delete(Store + @"\" + Lists[i]);
-            }
+            lists.Dispose();
             ReloadStore();
             base.Dispose();
         }

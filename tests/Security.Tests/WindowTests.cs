@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using AlleLio.Cryptography.Controls;
 using Xunit;
+using static Security.Tests.TestSupport;
 
 namespace Security.Tests
 {
@@ -17,26 +18,6 @@ namespace Security.Tests
         public WindowTests(CryptoData data)
         {
             this.data = data;
-        }
-
-        static int Run(out string output, out string error, params string[] args)
-        {
-            var outWriter = new StringWriter();
-            var errorWriter = new StringWriter();
-            TextWriter oldOut = Console.Out, oldError = Console.Error;
-            Console.SetOut(outWriter);
-            Console.SetError(errorWriter);
-            try
-            {
-                return Program.Main(args);
-            }
-            finally
-            {
-                Console.SetOut(oldOut);
-                Console.SetError(oldError);
-                output = outWriter.ToString().Replace("\r", "");
-                error = errorWriter.ToString();
-            }
         }
 
         static T Find<T>(Control parent, string name) where T : Control
