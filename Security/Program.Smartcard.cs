@@ -33,10 +33,7 @@ namespace Security
             }
             catch (Exception e) when (e.InnerException != null && !(e is System.Reflection.TargetInvocationException) && !(e is TypeInitializationException))
             {
-                string text = Message(e);
-                for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException)
-                    text += " <- " + inner.Message.Replace(Environment.NewLine, " ");
-                Console.Error.WriteLine("error: " + text);
+                Console.Error.WriteLine("error: " + MessageChain(e));
                 return 1;
             }
             finally

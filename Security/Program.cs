@@ -87,6 +87,15 @@ namespace Security
             return e.GetType().Name + ": " + e.Message.Replace(Environment.NewLine, " ").Replace("\n", " ");
         }
 
+        /// <summary>An exception's message followed by its inner exceptions' messages, on one line.</summary>
+        static string MessageChain(Exception e)
+        {
+            string text = Message(e);
+            for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException)
+                text += " <- " + inner.Message.Replace(Environment.NewLine, " ");
+            return text;
+        }
+
         /// <summary>Checks the argument count of a command; throws with its usage otherwise.</summary>
         static void Need(string[] args, int count, string usage)
         {
