@@ -315,7 +315,14 @@ namespace Security.Tests
                 });
             Assert.Equal(Pin, (string)Row("Config/Elster.xml").Element("Pin"));
 
-            var output = WithDriver(() => Run(0, "elster-transmit", "lg", data, "--outbox"), () => Assert.Contains("610101278", CloseTransmission()));
+            // the failed case stays failed; the window counts the outbox's one case and sends it alone
+            SendCase("bbbbbbbb-0000-0000-0000-000000000001", "Umsatzsteuer", "");
+            var output = WithDriver(() => Run(0, "elster-transmit", "lg", data, "--outbox"), () =>
+                {
+                    var dialog = WaitFor<TransmissionDialog>(d => Find<Button>(d, "closeButton").Enabled);
+                    var counted = (int)dialog.Invoke(new Func<int>(() => Find<ProgressBar>(dialog, "progressBar").Maximum));
+                    Assert.Equal(Enumerable.Repeat("Fall bbbb: Fehler 610101278", counted), CloseTransmission().Split('\n').Where(l => l.StartsWith("Fall ")));
+                });
             Assert.Contains("from the outbox", output);
         }
 

@@ -33,14 +33,14 @@ namespace Lannetra.Components.Elster.Transmission
         public ProxySettings Proxy { get; }
 
         /// <summary>
-        /// The cases waiting in the outbox; a run from the outbox also sends the failed ones again.
+        /// The cases waiting in the outbox, the ones the configuration counts (SendCaseGuids), for
+        /// a direct run and a run from the outbox alike.
         /// </summary>
         public IEnumerable<SendCase> LoadSendCases(bool deliveredByOutbox)
         {
             return _dataServer.GetKeys(Table)
                               .Select(k => new SendCase(k, _dataServer.GetRow(Table, k)))
-                              .Where(c => c.Status == ElsterDbDeclarations.StatusIDs.Outbox
-                                          || deliveredByOutbox && c.Status == ElsterDbDeclarations.StatusIDs.Error)
+                              .Where(c => c.Status == ElsterDbDeclarations.StatusIDs.Outbox)
                               .ToList();
         }
 
