@@ -139,10 +139,7 @@ namespace Security.Tests
             Assert.Contains("(application/pkcs7-mime)", Security(0, "smime-encrypt", data["mail.eml"], data["signer.pem"], encrypted));
             string decrypted = Path.Combine(home, "mail.dec");
             data.Run(0, "openssl", "smime -decrypt -in " + encrypted + " -recip signer.pem -inkey signer.key -out " + decrypted);
-            // EnvelopedCms (.NET and Mono alike) encrypts id-data content as a DER OCTET STRING: 04 82 length, then the message
-            byte[] content = File.ReadAllBytes(decrypted);
-            Assert.Equal(new byte[] { 0x04, 0x82, (byte)(SigningData.Mail.Length >> 8), (byte)SigningData.Mail.Length }, new byte[] { content[0], content[1], content[2], content[3] });
-            Assert.Equal(SigningData.Mail, Encoding.ASCII.GetString(content, 4, content.Length - 4));
+            Assert.Equal(SigningData.Mail, File.ReadAllText(decrypted, Encoding.ASCII));
         }
 
         [Fact]
@@ -178,6 +175,22 @@ namespace Security.Tests
                     new Signature(File.ReadAllBytes(signature)).Certificates.Select(c => c.SubjectName.CommonNameString).ToArray());
                 data.Run(0, "openssl", "cms -verify -binary -inform DER -in " + signature + " -content data.txt -CAfile root.pem -purpose any -out /dev/null");
             }
+        }
+
+        /// <summary>No trust list holds the chain: CA1 and CA2 are in the CA store, the root in the Root (Trust) store.</summary>
+        [Fact]
+        public void SignTakesTheChainFromTheSystemStores()
+        {
+            data.Run(0, "certmgr", "-importKey -c -p geheim My leaf.p12", home);
+            Security(0, "store", "import", data["leaf.pem"]);
+            foreach (string name in new[] { "ca1", "ca2", "root" })
+                data.Run(0, "openssl", "x509 -in " + name + ".pem -outform DER -out " + name + ".cer");
+            data.Run(0, "certmgr", "-add -c CA ca1.cer", home);
+            data.Run(0, "certmgr", "-add -c CA ca2.cer", home);
+            data.Run(0, "certmgr", "-add -c Trust root.cer", home);
+            string signature = Path.Combine(home, "data.p7s");
+            Security(0, "sign", data["data.txt"], data["leaf.pem"], signature);
+            data.Run(0, "openssl", "cms -verify -binary -inform DER -in " + signature + " -content data.txt -CAfile root.pem -purpose any -out /dev/null");
         }
 
         [Theory]

@@ -60,6 +60,7 @@ namespace Security.Tests
             Assert.Contains("[Signaturanfrage bearbeiten]\n  Zu signierendes Dokument: data.txt  (binary)\n  field: Rechnung 4711\n", output);
             Assert.Contains("  [Virtual PCD 00 00]\n    Inhaber: Land: DE; Organisation: Muster-AG; Name (CN): Max-Muster\n", output);
             Assert.Contains("    Mögliche Fehlversuche:\n    3\n", output);
+            Assert.Contains("Hashwert\n         " + data.Run(0, "openssl", "dgst -sha256 -r data.txt").Substring(0, 64).ToUpperInvariant() + "\n", output);
             Assert.Contains("button: Freischalten (disabled)\n", output);
             Assert.Contains("pin:             4711\n" + expected + "\n", output);
         }

@@ -909,9 +909,35 @@ namespace AlleLio.Cryptography
 
     private static void UpdateMicrosoftCas()
     {
+      // The store is reread once a day, or on the next call after ImportInStore reset the timestamp.
+      if((DateTime.Now - s_LastMicrosoftCaUpdate).TotalDays > 1)
+      {
+        X509Store store = new X509Store(StoreName.CertificateAuthority);
+        store.Open(OpenFlags.ReadOnly);
+        s_MicrosoftCas.Clear();
+        foreach(X509Certificate2 cert in store.Certificates)
+        {
+          AddToMicrosoftCaList(new Certificate(cert.RawData));
+        }
+        store.Close();
+        s_LastMicrosoftCaUpdate = DateTime.Now;
+      }
     }
     private static void UpdateMicrosoftRoots()
     {
+      // Same schedule as the CA store.
+      if((DateTime.Now - s_LastMicrosoftRootUpdate).TotalDays > 1)
+      {
+        X509Store store = new X509Store(StoreName.Root);
+        store.Open(OpenFlags.ReadOnly);
+        s_MicrosoftRoots.Clear();
+        foreach(X509Certificate2 cert in store.Certificates)
+        {
+          AddToMicrosoftRootList(new Certificate(cert.RawData));
+        }
+        store.Close();
+        s_LastMicrosoftRootUpdate = DateTime.Now;
+      }
     }
 
     /// <summary>

@@ -1,9 +1,8 @@
 using System;
 using System.Text;
 using System.Collections;
-using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
-using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.X509;
 
 namespace AlleLio.Mail.Smime
 {
@@ -41,11 +40,12 @@ namespace AlleLio.Mail.Smime
 				return mimePart;
 			}
 
-			X509Certificate2 cert = new X509Certificate2(certificateBytes);
-			EnvelopedCms cms = new EnvelopedCms(new ContentInfo(System.Text.Encoding.ASCII.GetBytes(mimePart.MimePartString)));
-			cms.Encrypt(new CmsRecipient(cert));
+			// The content is the part's bytes themselves (Mono's EnvelopedCms would wrap them in an OCTET STRING).
+			CmsEnvelopedDataGenerator generator = new CmsEnvelopedDataGenerator();
+			generator.AddKeyTransRecipient(new X509CertificateParser().ReadCertificate(certificateBytes));
+			CmsEnvelopedData cms = generator.Generate(new CmsProcessableByteArray(System.Text.Encoding.ASCII.GetBytes(mimePart.MimePartString)), CmsEnvelopedGenerator.DesEde3Cbc);
 			// InsertLineBreaks keeps the base64 lines within the 76 characters MIME allows.
-			return new Emime(Convert.ToBase64String(cms.Encode(), Base64FormattingOptions.InsertLineBreaks));
+			return new Emime(Convert.ToBase64String(cms.GetEncoded(), Base64FormattingOptions.InsertLineBreaks));
 		}
 	}
 }
