@@ -252,9 +252,11 @@ namespace Tallatix.DevXPress.CustomControls
          if (AtFocusedRowChangedCollapseAllDetails)
             _view.CollapseAllDetails();
 
-         // The preview strip moves to the new row; its panel is asked for again there.
+         // The preview strip moves to the new row; its panel is asked for again there. When the rows
+         // lost the previous row, the filter or list change focuses the object again.
          RemoveViewsOverlayPanelPreview();
-         UpdateFocusedObject();
+         if (e.PrevFocusedRowHandle < _view.RowCount)
+            UpdateFocusedObject();
       }
 
       public void OnDataSourceChanged(object sender, EventArgs e)
@@ -409,6 +411,7 @@ namespace Tallatix.DevXPress.CustomControls
          if (ReferenceEquals(focused, _focusedObject))
             return;
 
+         RemoveViewsOverlayPanelPreview();
          _focusedObject = focused;
          OnFocusedObjectChanged();
       }

@@ -48,6 +48,8 @@ namespace Security.Tests
                 Assert.Equal(4, view.RowCount);
                 Assert.Same(employees[3], view.FocusedObject);
                 Assert.Equal(2, view.FocusedRowHandle);
+                view.ActiveFilterString = "Contains([Name], 't')";
+                Assert.Same(employees[3], view.FocusedObject);
             }
         }
 
@@ -126,6 +128,10 @@ namespace Security.Tests
                 view.FocusedObject = new Employee(9, "fremd", "", 0m, Color.Empty, false);
                 Assert.Same(employees[2], view.FocusedObject);
                 Assert.Equal(1, terminations);
+                Application.DoEvents();
+                Raise(Grid(view), "OnKeyDown", new KeyEventArgs(Keys.Delete));
+                Application.DoEvents();
+                Assert.Contains("Bemerkung: " + employees[2].Remark, view.GridControl.Controls.OfType<Label>().Select(l => l.Text));
             }
         }
 
