@@ -8,6 +8,7 @@ using AlleLio;
 using AlleLio.Base;
 using AlleLio.Cryptography;
 using Xunit;
+using Xunit.Abstractions;
 using static Security.Tests.TestSupport;
 
 namespace Security.Tests
@@ -71,10 +72,20 @@ namespace Security.Tests
     public class VerifyTests : IClassFixture<VerifyData>
     {
         readonly VerifyData data;
+        readonly ITestOutputHelper log;
 
-        public VerifyTests(VerifyData data)
+        public VerifyTests(VerifyData data, ITestOutputHelper log)
         {
             this.data = data;
+            this.log = log;
+        }
+
+        /// <summary>TestSupport.Run, with the command and its whole output in the test's log, shown when an assert fails.</summary>
+        int Run(out string output, params string[] args)
+        {
+            int result = TestSupport.Run(out output, args);
+            log.WriteLine("$ Security.exe " + string.Join(" ", args) + "\n" + output + "(exit " + result + ")");
+            return result;
         }
 
         /// <summary>The end-entity certificate's path, with all test CAs offered as further certificates.</summary>
