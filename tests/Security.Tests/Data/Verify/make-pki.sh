@@ -2,12 +2,14 @@
 # Test data for the verification jobs (VerifyTests): make-pki.sh OUTDIR PORT
 # A root CA and a sub CA (which also signs the OCSP answers on 127.0.0.1:PORT), end-entity certificates,
 # detached CMS signatures of data.txt, the OCSP index, a v1 attribute certificate, and the variants the
-# rule tests need. Dated 2014 with faketime: SiggSigv's algorithm catalogue ends in 2016.
+# rule tests need. Dated 2014 with faketime: SiggSigv's algorithm catalogue ends in 2016. The clock stands still
+# (-f): a running fake clock starts at the real clock's fraction of a second, so an issuer could get a later
+# second than the certificates it issues and fail as "noch nicht gültig" at their start.
 set -e
 cd "$1"
 port=$2
-old() { faketime '2014-06-01 12:00:00' "$@"; }
-signed() { faketime '2014-06-02 12:00:00' "$@"; }
+old() { faketime -f '2014-06-01 12:00:00' "$@"; }
+signed() { faketime -f '2014-06-02 12:00:00' "$@"; }
 cat > ext.cnf <<EOF
 [ca]
 basicConstraints=critical,CA:TRUE
