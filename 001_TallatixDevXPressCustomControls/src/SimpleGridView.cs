@@ -36,6 +36,7 @@ namespace Tallatix.DevXPress.CustomControls
       private static readonly object _customDrawColumnHeader = new object();
       private bool _canResizeDetailRow = true;
       private bool _cleanupEvents;
+      private DevExpress.XtraBars.BarManager _createdMenuManager;
 
       /// <summary>
       /// Created on first access, so the base constructor and the property setters can use the
@@ -227,8 +228,8 @@ namespace Tallatix.DevXPress.CustomControls
       }
 
       /// <summary>
-      /// The menu manager exists only while the view has focus and is created on enter if the grid
-      /// has none.
+      /// A menu manager created by this view exists only while the view has focus; it is created
+      /// on enter if the grid has none.
       /// </summary>
       protected override void OnEnter()
       {
@@ -237,7 +238,7 @@ namespace Tallatix.DevXPress.CustomControls
       }
 
       /// <summary>
-      /// Leaving disposes the grid's menu manager, including one the grid had before entering.
+      /// Leaving disposes the menu manager this view created; one the grid had before entering is kept.
       /// </summary>
       protected override void OnLeave()
       {
@@ -439,16 +440,17 @@ namespace Tallatix.DevXPress.CustomControls
       private void CreateMenuManager()
       {
          if (GridControl.MenuManager == null)
-            GridControl.MenuManager = new DevExpress.XtraBars.BarManager();
+            GridControl.MenuManager = _createdMenuManager = new DevExpress.XtraBars.BarManager();
       }
 
       private void CleanupMenuManager()
       {
          // GridControl can be null while the view is being disposed, hence the null check.
-         if (GridControl?.MenuManager != null)
+         if (GridControl?.MenuManager != null && object.ReferenceEquals(GridControl.MenuManager, _createdMenuManager))
          {
             GridControl.MenuManager.DisposeManager();
             GridControl.MenuManager = null;
+            _createdMenuManager = null;
          }
       }
    }
