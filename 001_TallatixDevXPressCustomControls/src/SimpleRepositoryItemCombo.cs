@@ -55,7 +55,7 @@ namespace Tallatix.DevXPress.CustomControls
         {
             // A value is written only when an item is selected and the item is attached to a grid
             // view through a column.
-            if (this._listBoxControl.SelectedValue != null && this._view != null)
+            if (e.CloseMode != DevExpress.XtraEditors.PopupCloseMode.Cancel && this._listBoxControl.SelectedValue != null && this._view != null)
             {
                 // Without a ValueMember, the list item itself becomes the cell value.
                 if (String.IsNullOrEmpty(this._valueMember))
@@ -66,6 +66,7 @@ namespace Tallatix.DevXPress.CustomControls
                 {
                     //DataSource delegieren
                     //Daten für Dependentpopups
+                    object selectedValue = this._listBoxControl.SelectedValue;
                     PropertyInfo prop = this._view.FocusedValue == null ? null : this._view.FocusedValue.GetType().GetProperty(this._dataSourceFieldName);
                     // The list is reloaded from the focused row before the value is written.
                     // DataSourceFieldName must be set whenever ValueMember is, because GetProperty
@@ -74,7 +75,7 @@ namespace Tallatix.DevXPress.CustomControls
                     {
                         DataSource = prop.GetValue(this._view.FocusedValue, null);
                     }
-                    this._view.EditingValue = this._listBoxControl.SelectedValue;
+                    this._view.EditingValue = selectedValue;
                 }
             }
         }

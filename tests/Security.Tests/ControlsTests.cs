@@ -39,6 +39,11 @@ namespace Security.Tests
                 SimpleRepositoryItemCombo combo = (SimpleRepositoryItemCombo)view.Columns[2].ColumnEdit;
                 ListBox list = (ListBox)combo.PopupControl.Controls[0];
                 Assert.Equal(new[] { "Lager", "Einkauf", "Versand" }, list.Items.Cast<string>());
+                list.SelectedIndex = 1;
+                ((ToolStripDropDown)combo.PopupControl.Parent).Close(ToolStripDropDownCloseReason.Keyboard);
+                Assert.Equal("Lager", employees[2].Department);
+                view.ShowEditor();
+                Application.DoEvents();
                 list.SelectedIndex = 2;
                 view.CloseEditor();
                 Assert.Equal("Versand", employees[2].Department);
