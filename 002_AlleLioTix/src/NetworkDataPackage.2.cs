@@ -36,10 +36,16 @@ namespace AlleLio.Tix
 				{
 					ttype = Type.GetType($"{type}, {"QuaroVo"}");
 				}
+				else if(assParts[0] == typeof(DeserializationBinder).Assembly.GetName().Name || assParts[0] == typeof(object).Assembly.GetName().Name)
+				{
+					ttype = Type.GetType($"{type}, {ass}");
+				}
 
 
 			}
 			catch(Exception){ }
+			if(ttype == null)
+				throw new SerializationException("Type not permitted for deserialization: " + type);
 			return ttype;
 		}
 	}
