@@ -421,7 +421,18 @@ namespace AlleLio.Cryptography
         if (CertificateInPath(issuerCandidate != null ? issuerCandidate : null))
           return;
 
-        if ((getHashOK(i_Certificate, issuerCandidate.SubjectPublicKeyInfo) == BoolUnknown.OK))
+        bool gotHashOK = i_GotHashOK;
+        BoolUnknown candidateHashOK;
+        i_GotHashOK = true;
+        try
+        {
+          candidateHashOK = getHashOK(i_Certificate, issuerCandidate.SubjectPublicKeyInfo);
+        }
+        finally
+        {
+          i_GotHashOK = gotHashOK;
+        }
+        if ((candidateHashOK == BoolUnknown.OK))
         {
           list.Add(new VerifiedCertificate(issuerCandidate, false, LocationEnum.MicrosoftCertificateStore, i_SignatureCertificates, i_Certificate.ValidNotBefore, newAmount, this, i_OcspCertificate));
         }
