@@ -272,12 +272,13 @@ namespace AlleLio.Cryptography
                 }
                 foreach (TLVNode ads in e.ExtensionValue.ChildNodes)
                 {
-                    if (ads.ChildNodes.Length == 2)
+                    // Only an access description whose method is OCSP (1.3.6.1.5.5.7.48.1) is used.
+                    if (ads.ChildNodes.Length == 2 && ads.ChildNodes[0] is AsnObjectIdentifier &&
+                        ((AsnObjectIdentifier)ads.ChildNodes[0]).OidString == "1.3.6.1.5.5.7.48.1")
                     {
                         TLVNode location = ads.ChildNodes[1];
                         // Tag 0x86 is the context-specific tag [6], a uniformResourceIdentifier
-                        // GeneralName. The first URI found is returned whatever its access method,
-                        // so a CA-issuers URI listed first would be returned as well.
+                        // GeneralName. The first OCSP URI found is returned.
                         if (location.Type[0] == 0x86)
                         {
                             return System.Text.Encoding.ASCII.GetString(location.Value);
@@ -449,6 +450,9 @@ namespace AlleLio.Cryptography
                 }
                 int childIndex = 0;
                 int minIndex = 6;
+                this.i_Version = null;
+                this.i_IssuerUniqueId = null;
+                this.i_IssuerSerial = null;
                 // The version is optional and is found only by its INTEGER type, so a sequence of
                 // six that starts with an INTEGER fails the minIndex check of 7.
                 if (value.ChildNodes[childIndex] is AsnInteger)
