@@ -15,7 +15,7 @@ namespace Security.Tests
         public CryptoData() : base("crypto")
         {
             File.WriteAllText(this["ee.ext"], "keyUsage=critical,nonRepudiation\nbasicConstraints=critical,CA:FALSE\n"
-                + "subjectAltName=email:max.muster@example.de\nauthorityInfoAccess=OCSP;URI:http://127.0.0.1:18888/ocsp\n"
+                + "subjectAltName=email:max.muster@example.de\nauthorityInfoAccess=caIssuers;URI:http://127.0.0.1/ca.cer,OCSP;URI:http://127.0.0.1:18888/ocsp\n"
                 + "crlDistributionPoints=URI:http://127.0.0.1/ca.crl\ncertificatePolicies=1.3.6.1.4.1.99999.1.1\n"
                 + "1.3.6.1.5.5.7.1.3=DER:30:0a:30:08:06:06:04:00:8e:46:01:01\n");
             File.WriteAllText(this["data.txt"], "Rechnung 4711");

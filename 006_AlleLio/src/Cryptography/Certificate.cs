@@ -462,9 +462,9 @@ namespace AlleLio.Cryptography
 				if(authorityInfo == null) return null;
 				foreach(TLVNode subNode in authorityInfo.ExtensionValue.ChildNodes) 
 				{
-					// Each AccessDescription is taken to be a pair of method and location. The
-					// method is not compared, so the first URI location of any kind is returned.
-					if(subNode.ChildNodes.Length == 2)
+					// Each AccessDescription is taken to be a pair of method and location. Only
+					// entries with the OCSP access method are considered, and the first URI is returned.
+					if(subNode.ChildNodes.Length == 2 && subNode.ChildNodes[0] is AsnObjectIdentifier && ((AsnObjectIdentifier)subNode.ChildNodes[0]).OidString == "1.3.6.1.5.5.7.48.1")
 					{
 						TLVNode accessMethod = subNode.ChildNodes[0];
 						TLVNode accessLocation = subNode.ChildNodes[1];
