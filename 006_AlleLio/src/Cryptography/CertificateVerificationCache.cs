@@ -23,11 +23,10 @@ namespace AlleLio.Cryptography
 				if (s_Cache.Contains(s_key))
 				{
 					CertificateVerificationInfo[] verificationInfos = s_Cache[s_key] as CertificateVerificationInfo[];
-					int matchedIndex = 0; // will hold the index of the found verification entry
-					// With a single entry no Equals check is made, so index 0 is returned even for
-					// a different certificate with the same hash. If no entry matches, index 0 is
-					// also used.
-					if (verificationInfos.Length > 1)
+					int matchedIndex = -1; // will hold the index of the found verification entry
+					// Every entry is checked with Equals, so a different certificate with the same
+					// hash is not matched. If no entry matches, nothing is returned.
+					if (verificationInfos.Length > 0)
 					{
 						for (int i = 0; i < verificationInfos.Length; i++)
 						{
@@ -37,6 +36,10 @@ namespace AlleLio.Cryptography
 								break;
 							}
 						}
+					}
+					if (matchedIndex < 0)
+					{
+						return null;
 					}
 					// Comparing ticks: an entry verified 61 minutes ago exceeds the 60 minute span
 					// and is dropped.
