@@ -346,7 +346,7 @@ namespace AlleLio.Cryptography
 			if (needsPadding)
 				inBlock -= 2;
 
-			byte[] outData = new byte[data.Length / inBlock * outBlock + outBlock];
+			byte[] outData = new byte[(data.Length + inBlock - 1) / inBlock * outBlock];
 
 			if (data.Length == outBlock || data.Length == inBlock)
 			{
