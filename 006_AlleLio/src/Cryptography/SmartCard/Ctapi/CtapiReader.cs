@@ -136,11 +136,10 @@ namespace AlleLio.Cryptography.SmartCard.Ctapi
 						{
 							try
 							{
-								ResetCT();
-
-								// This must be set before ReadCertificate, which sends through
-								// i_ReaderNumber.
+								// This must be set before ResetCT and ReadCertificate, which send
+								// through i_ReaderNumber.
 								i_ReaderNumber=i;
+								ResetCT();
 								
 								i_Initialized=true;
 
@@ -426,7 +425,7 @@ namespace AlleLio.Cryptography.SmartCard.Ctapi
 
 		public bool WaitForCard()
 		{
-			if(XiBinary.IsEqual(Data(true , XiBinary.FromHexString("201201000")), new byte[] { 0x90, 0x00}) ==true)	   
+			if(XiBinary.IsEqual(Data(true , XiBinary.FromHexString("2012010000")), new byte[] { 0x90, 0x00}) ==true)	   
 			{
 				return true;
 			}
