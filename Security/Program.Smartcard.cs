@@ -161,8 +161,12 @@ namespace Security
             }
             try
             {
+                // A failed start is logged by the tester, so the state is read again afterwards.
                 InstallationTester.StartSmartCardService();
-                Console.WriteLine("smartcard service started");
+                bool running = InstallationTester.SmartCardServiceRunning;
+                Console.WriteLine("smartcard service running after start: " + running);
+                if (!running)
+                    result = 1;
             }
             catch (Exception e)
             {

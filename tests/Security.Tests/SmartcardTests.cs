@@ -192,7 +192,7 @@ namespace Security.Tests
             string output;
             Assert.Equal(1, Run(out output, "check-install"));
             Assert.Contains("smartcard service running: False", output);
-            Assert.Contains("start smartcard service: NotImplementedException", output);
+            Assert.Contains("smartcard service running after start: False", output);
         }
 
         [Theory]

@@ -27,7 +27,7 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
                 string serviceName = GetSmartcardServiceName();
                 System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController(serviceName);
 
-                if (sc.Status != System.ServiceProcess.ServiceControllerStatus.Running)
+                if (!IsServiceRunning(sc))
                 {
                     try
                     {
@@ -50,6 +50,18 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
                         EventLogger.WriteError("Der Service " + serviceName + " konnte nicht gestartet werden.", ex);
                     }
                 }
+            }
+        }
+
+        private static bool IsServiceRunning(System.ServiceProcess.ServiceController sc)
+        {
+            try
+            {
+                return sc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 
