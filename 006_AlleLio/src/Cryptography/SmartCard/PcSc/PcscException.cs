@@ -29,7 +29,18 @@ namespace AlleLio.Cryptography.SmartCard.PcSc {
     ///	class.
     ///	<para>Issues serializations.</para>
     /// </summary>
-    protected PcscException(SerializationInfo info, StreamingContext context) : base(info, context) {}
+    protected PcscException(SerializationInfo info, StreamingContext context) : base(info, context) {
+      this.ErrorCode = (byte[])info.GetValue("ErrorCode", typeof(byte[]));
+    }
+
+    /// <summary>
+    ///	Sets the <see cref='SerializationInfo'/> with information about the exception,
+    ///	including the error code.
+    /// </summary>
+    public override void GetObjectData(SerializationInfo info, StreamingContext context) {
+      base.GetObjectData(info, context);
+      info.AddValue("ErrorCode", this.ErrorCode, typeof(byte[]));
+    }
     
     /// <summary>
     ///	Initializes a new instance of the
