@@ -148,13 +148,15 @@ namespace AlleLio.Cryptography.SmartCard.PcSc {
 
             uint TheProtocol;
 
-            // SCardConnect writes the card handle into i_Context, so a failed attempt can
-            // overwrite an earlier handle.
+            // SCardConnect writes the card handle into i_Context, so an earlier handle is
+            // released first.
+            this.Disconnect(SCardDisposition.LeaveCard);
             errorCode = WinSCard.SCardConnect(this.i_ResourceManager.Context, readerName, (uint)accessMode, (uint)protocolIdentifier, out this.i_Context, out TheProtocol);
             //
             // Connection was successfully establised.
             if (errorCode == 0 && this.i_Context != IntPtr.Zero) {
                 this.i_ReaderName = readerName;
+                this.i_CurrentProtocol = (SCardProtocolIdentifiers)TheProtocol;
 
                 return true;
             }
@@ -385,7 +387,7 @@ namespace AlleLio.Cryptography.SmartCard.PcSc {
             byte[] TheAtr = new byte[(int)TheAtrLength];
             //
             // Reader name returned by GetStatus.
-            StringBuilder iReaderName = new StringBuilder(i_ReaderName);
+            StringBuilder iReaderName = new StringBuilder(i_ReaderName, i_ReaderName.Length + 2);
 
             //
             // Using a loop-capacity parameter here to remember the amount of chars
