@@ -580,7 +580,8 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
                 return 0;
             }
 
-            return readers;
+            // The monitor loop treats this exception as a restart of the smart card service.
+            throw new System.InvalidProgramException();
         }
     }
 }
