@@ -160,16 +160,16 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
         
 
         /// <summary>
-        /// Always hashes with the instance's default hasher; the hashMethod argument plays no part
-        /// here.
+        /// Hashes with hashMethod, or with the instance's default hasher when none is given.
         /// </summary>
-        private byte[] HashAuthenticatedAttributes( TLVNode authenticatedAttributes )
+        private byte[] HashAuthenticatedAttributes( TLVNode authenticatedAttributes, string hashMethod )
         {
             // Die SignedAttributes werden laut PKCS#7 mit dem Tag 17 (SET OF) gehasht.
             // Deshalb wird das erste Byte vor dem Hashen auf 0x31 gesetzt.
             byte[] authenticatedAttr = authenticatedAttributes.Binary;
             authenticatedAttr[0] = 0x31;
-            return i_Hasher.ComputeHash(authenticatedAttr, 0, authenticatedAttr.Length);
+            System.Security.Cryptography.HashAlgorithm hasher = string.IsNullOrEmpty(hashMethod) ? i_Hasher : XiHashAlgorithm.Create(hashMethod);
+            return hasher.ComputeHash(authenticatedAttr, 0, authenticatedAttr.Length);
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
         {
             if (authenticatedAttributesToSign != null)
             {
-                hashValue = HashAuthenticatedAttributes(authenticatedAttributesToSign);
+                hashValue = HashAuthenticatedAttributes(authenticatedAttributesToSign, hashMethod);
             }
             else
             {
