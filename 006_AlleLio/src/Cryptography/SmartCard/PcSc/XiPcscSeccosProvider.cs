@@ -519,6 +519,8 @@ namespace AlleLio.Cryptography.SmartCard.PcSc {
                     return signature;
                 }
 
+                bool iInTransaction = false;
+
                 //
                 // Trying to execute the command through the PC/SC interface.
                 try {
@@ -535,6 +537,7 @@ namespace AlleLio.Cryptography.SmartCard.PcSc {
                     // Starting a transaction around the following operations.
                     //
                     i_Reader.BeginTransaction();
+                    iInTransaction = true;
 
                     string TheHashCommand;
 
@@ -603,6 +606,7 @@ namespace AlleLio.Cryptography.SmartCard.PcSc {
                     this.i_Reader.Transmit(XiBinary.FromHexString("002A9E9A00"), out TheResult);
 
                     i_Reader.EndTransaction(SCardDisposition.LeaveCard);
+                    iInTransaction = false;
 
                     // The card is reset after every signature, which ends the PIN verification on
                     // the card. VerifyAgain below restores it while the budget allows.
@@ -642,6 +646,11 @@ namespace AlleLio.Cryptography.SmartCard.PcSc {
                 }
                 catch {
                     throw;
+                }
+                finally {
+                    if (iInTransaction) {
+                        i_Reader.EndTransaction(SCardDisposition.LeaveCard);
+                    }
                 }
             }
         }
