@@ -29,7 +29,7 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
                 // While the CTAPI path is in use and the card has been pulled, the CTAPI session
                 // is closed and the PC/SC reader is disposed and cleared, so this getter can
                 // return null and callers must check for it.
-                if (UsingCtapi && !i_CtapiReader.CardInserted)
+                if (UsingCtapi && i_Reader != null && !i_CtapiReader.CardInserted)
                 {
                     this.CloseCtapi();
                     i_Reader.Dispose();
