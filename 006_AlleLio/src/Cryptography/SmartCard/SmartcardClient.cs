@@ -105,7 +105,7 @@ namespace AlleLio.Cryptography.SmartCard
             BinaryInversionRequest binPort = new BinaryInversionRequest(toSign);
             SmartcardPort smcPort = new SmartcardPort();
 
-            byte[] sign = smcPort.SignTypeSpecific(type, binPort, fileName, binary, (AsnSet)null, signingFor, onlyInvoices, (AsnSequence)null);
+            byte[] sign = smcPort.SignTypeSpecific(type, binPort, fileName, binary, attributeCertificates, signingFor, onlyInvoices, typeSpecificParams);
             return sign;
         }
     }
