@@ -319,8 +319,9 @@ namespace AlleLio.Cryptography
             VerifiedAttributeCertificate verifiedAttributeCertificate = null;
 
             // This also replaces i_StoredSignerVerification, which was chosen for the signer
-            // certificate. getVerifiedCertificate has already run, or runs in the
-            // VerifiedCertificate call below, before that value is read, so it is not affected.
+            // certificate. getVerifiedCertificate runs first, before that value is replaced,
+            // so it is not affected.
+            getVerifiedCertificate();
             foreach (TLVNode tlvNode in i_Signature.ExtendedCertificateOrCertificate)
             {
                 if (tlvNode is AttributeCertificate)
@@ -543,7 +544,7 @@ namespace AlleLio.Cryptography
             get
             {
                 // The name is acceptable if either CN or O is present.
-                if (VerifiedCertificate.SubjectName == null)
+                if (VerifiedCertificate == null || VerifiedCertificate.SubjectName == null)
                 {
                     i_SignerNameStatus = OverallStatusEnum.NotOK;
                 }
