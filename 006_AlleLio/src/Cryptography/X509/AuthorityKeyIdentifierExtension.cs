@@ -11,7 +11,7 @@ namespace AlleLio.Cryptography.X509
 		public AuthorityKeyIdentifierExtension() : base(new TLVNode[]{
 																		 new AsnObjectIdentifier("2.5.29.35"),
  new AsnOctetString(new
-																		  AsnOctetString().Binary)})
+																		  AsnSequence().Binary)})
 		{
 		}
 		
