@@ -74,7 +74,7 @@ namespace AlleLio.Cryptography.X509
 								case 1:
 									i_DistributionPointNameDName = new X509Name(nodes[i].ChildNodes[0].ChildNodes);
 									nodes[i].ChildNodes[0].NodeDesc="Distribution point name";
-									((AsnContextSpecific) nodes[i].ChildNodes[0]).ActAs(i_DistributionPointNameFull);
+									((AsnContextSpecific) nodes[i].ChildNodes[0]).ActAs(i_DistributionPointNameDName);
 									break;
 							}
 							nodes[i].NodeDesc="Distributionpoint name";
