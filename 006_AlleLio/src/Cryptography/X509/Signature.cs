@@ -639,6 +639,11 @@ namespace AlleLio.Cryptography.X509
 			set
 			{
 				i_Critical = value;
+
+				if (value)
+				{
+					i_CriticalDefault = false;
+				}
 			}
 		}
 
