@@ -117,7 +117,10 @@ namespace AlleLio.Cryptography
 			
 			if(string.Compare(hashAlgorithm, "sha1", true) == 0 || string.Compare(hashAlgorithm, "1.3.14.3.2.26") == 0) // SHA - 160
 			{
-				realHash = s_Sha1Hasher.ComputeHash(data);
+				lock(s_Sha1Hasher)
+				{
+					realHash = s_Sha1Hasher.ComputeHash(data);
+				}
 			}
 
 			if(string.Compare(hashAlgorithm, "sha224", true) == 0 || string.Compare(hashAlgorithm, "2.16.840.1.101.3.4.2.4") == 0) // SHA - 224
@@ -158,23 +161,32 @@ namespace AlleLio.Cryptography
 
 			if(string.Compare(hashAlgorithm, "md5", true) == 0 || string.Compare(hashAlgorithm, "1.2.840.113549.2.5") == 0) // MD5
 			{
-				realHash = s_MD5.ComputeHash(data);
+				lock(s_MD5)
+				{
+					realHash = s_MD5.ComputeHash(data);
+				}
 			}
 
 			if(string.Compare(hashAlgorithm, "md4", true) == 0 || string.Compare(hashAlgorithm, "1.2.840.113549.2.4") == 0) // MD4
 			{
-				byte[] key = new byte[s_MD4.GetDigestSize()];
-				s_MD4.BlockUpdate(data, 0, data.Length);
-				s_MD4.DoFinal(key, 0);
-				return key;
+				lock(s_MD4)
+				{
+					byte[] key = new byte[s_MD4.GetDigestSize()];
+					s_MD4.BlockUpdate(data, 0, data.Length);
+					s_MD4.DoFinal(key, 0);
+					return key;
+				}
 			}
 
 			if(string.Compare(hashAlgorithm, "md2", true) == 0 || string.Compare(hashAlgorithm, "1.2.840.113549.2.2") == 0) // MD2
 			{
-				byte[] key = new byte[s_MD2.GetDigestSize()];
-				s_MD2.BlockUpdate(data, 0, data.Length);
-				s_MD2.DoFinal(key, 0);
-				return key;
+				lock(s_MD2)
+				{
+					byte[] key = new byte[s_MD2.GetDigestSize()];
+					s_MD2.BlockUpdate(data, 0, data.Length);
+					s_MD2.DoFinal(key, 0);
+					return key;
+				}
 			}
 			
 			if(string.Compare(hashAlgorithm, "ripemd128", true) == 0 || string.Compare(hashAlgorithm, "1.3.36.3.2.2") == 0) // RIPEMD128
@@ -683,6 +695,8 @@ namespace AlleLio.Cryptography
 				{
 					result.AddError("Das Zertifikat des Ausstellers hat nicht die Berechtigung Zertifikate auszustellen.");
 					result.SetCertificateTrustable(false);
+					CertificateVerificationCache.Update(certificate, result);
+					return result;
 				}
 				else if (certificate.IsCa)
 				{
@@ -694,17 +708,12 @@ namespace AlleLio.Cryptography
 						{
 							result.AddError("Das Zertifikat des Ausstellers hat nicht die Berechtigung Aussteller-Zertifikate zu erstellen.");
 							result.SetCertificateTrustable(false);
+							CertificateVerificationCache.Update(certificate, result);
+							return result;
 						}
 					}
 				}
 
-				// Ein Ausstellerfehler bleibt bestehen; die OCSP-Prüfung unten setzte ihn sonst auf vertrauenswürdig zurück.
-				if(result.CertificateTrustable != null && !(bool) result.CertificateTrustable)
-				{
-					CertificateVerificationCache.Update(certificate, result);
-					return result;
-				}
-				
 				// Soll die OCSP - Antwort auf gültigkeit überprüft werden?
 
 				string url = certificate.HttpOcspUrl;
@@ -946,6 +955,7 @@ namespace AlleLio.Cryptography
 					{
 						result.AddError("Das Zertifikat des Ausstellers hat nicht die Berechtigung Zertifikate auszustellen.");
 						result.SetCertificateTrustable(false);
+						return result;
 					}
 				}
 
