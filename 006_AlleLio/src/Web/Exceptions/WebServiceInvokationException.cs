@@ -26,7 +26,16 @@ namespace AlleLio.Web.Exceptions
 		///and so on.
 		///</summary>
 		protected WebServiceInvokationException( System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context ) 
-			: base( info, context ) {}
+			: base( info, context ) {
+			this._Details = (NameValueCollection)info.GetValue( "Details", typeof(NameValueCollection) );
+			this._Type = info.GetString( "Type" );
+		}
+
+		public override void GetObjectData( System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context ) {
+			base.GetObjectData( info, context );
+			info.AddValue( "Details", this._Details, typeof(NameValueCollection) );
+			info.AddValue( "Type", this._Type );
+		}
 
 
 		/// <summary>
