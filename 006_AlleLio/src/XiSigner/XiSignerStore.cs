@@ -15,6 +15,7 @@ namespace AlleLio.XiSigner
 		/// </summary>
 		private static AsnSignerStore	s_Store;
 		private static DataProtector	s_Protector;
+		private static bool				s_LoadFailed;
 
 		/// <summary>
 		/// The protector must exist before Load, because Load decrypts with it.
@@ -34,10 +35,14 @@ namespace AlleLio.XiSigner
 			IsolatedStorageFileStream iStream = null;
 			byte[]					Bin = new byte[0];
 			
+			s_LoadFailed = false;
 			try {
+				// An existing file that cannot be read keeps Save from overwriting it.
+				s_LoadFailed = iSto.GetFileNames( "store.cry" ).Length != 0;
 				iStream = new IsolatedStorageFileStream( "store.cry", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None, iSto );
 				Bin = new byte[iStream.Length];
 				iStream.Read( Bin, 0, (int)iStream.Length );				
+				s_LoadFailed = false;
 				// These entropy bytes must equal the ones in Save, or decryption fails and Load
 				// starts empty.
 				Bin = s_Protector.Decrypt( Bin, new byte[]{ 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 } );
@@ -62,6 +67,8 @@ namespace AlleLio.XiSigner
 		/// writing the file are swallowed unreported.
 		/// </summary>
 		static public void Save() {
+			if( s_LoadFailed )
+				return;
 			IsolatedStorageFile		iSto = IsolatedStorageFile.GetUserStoreForAssembly();
 			IsolatedStorageFileStream iStream = null;
 			byte[]					Bin = s_Store.Binary;
