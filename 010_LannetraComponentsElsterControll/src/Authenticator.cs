@@ -191,15 +191,15 @@ namespace Lannetra.Components.ElsterController
         private static bool EstablishLinkForStickCertificate(StickCertificate stickCertificate)
         {
             var ericProvider = new EricProvider();
-            if (ericProvider.CanEstablishLink(stickCertificate))
+            if (stickCertificate != null && ericProvider.CanEstablishLink(stickCertificate))
             {
                 return true;
             }
 
             Log.Debug(CultureInfo.InvariantCulture,
                       "Cannot establish link to {0} ({1})",
-                      stickCertificate.KeyStore,
-                      stickCertificate.Name);
+                      stickCertificate?.KeyStore,
+                      stickCertificate?.Name);
 
             return false;
         }
