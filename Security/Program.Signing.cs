@@ -10,7 +10,7 @@ using AlleLio.XiSigner;
 namespace Security
 {
     /// <summary>
-    /// Signing with a stored key, S/MIME and the signer store (jobs S1-S5, X1).
+    /// Signing with a stored key, S/MIME and the signer store.
     /// </summary>
     public static partial class Program
     {

@@ -26,7 +26,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void U1_grid_popup_list_writes_the_chosen_value_and_filter_keeps_the_focused_object()
+        public void grid_popup_list_writes_the_chosen_value_and_filter_keeps_the_focused_object()
         {
             SimpleGridView view;
             using (Form form = Show(out view))
@@ -59,7 +59,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void U2_layout_shows_each_item_with_its_label_beside_its_control()
+        public void layout_shows_each_item_with_its_label_beside_its_control()
         {
             SimpleGridView view;
             using (Form form = Show(out view))
@@ -76,7 +76,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void U3_property_grid_shows_only_display_properties_of_the_focused_object()
+        public void property_grid_shows_only_display_properties_of_the_focused_object()
         {
             SimpleGridView view;
             using (Form form = Show(out view))

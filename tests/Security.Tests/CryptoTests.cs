@@ -31,7 +31,7 @@ namespace Security.Tests
         }
     }
 
-    /// <summary>Jobs C1-C3 (`cert`, `asn1`, `cms`) and the DER rules they rest on.</summary>
+    /// <summary>`cert`, `asn1`, `cms` and the DER rules they rest on.</summary>
     public class CryptoTests : IClassFixture<CryptoData>
     {
         readonly CryptoData data;

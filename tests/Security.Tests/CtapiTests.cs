@@ -13,7 +13,7 @@ using static Security.Tests.TestSupport;
 namespace Security.Tests
 {
     /// <summary>
-    /// Job K5 (`ctapi ...`): the CT-API PIN-pad reader, here the driver stand-in stubs/CtApi (CTPCSC32.DLL beside the
+    /// `ctapi ...`: the CT-API PIN-pad reader, here the driver stand-in stubs/CtApi (CTPCSC32.DLL beside the
     /// program) on the PC/SC reader and card of SmartcardHost; and the rules CtapiReader rests on.
     /// </summary>
     public class CtapiTests : IClassFixture<SmartcardHost>
@@ -62,7 +62,7 @@ namespace Security.Tests
             }
         }
 
-        /// <summary>PIN entry on the pad and signing with it stop at the gates of K2/K3; the card is not touched.</summary>
+        /// <summary>PIN entry on the pad and signing with it stop at the gates of `card-pin` and `card-sign`; the card is not touched.</summary>
         [Theory]
         [InlineData("Diese Methode darf nur von AlleLio verwendet werden.", "pin")]
         [InlineData("Die Freischaltung ist fehlgeschlagen.", "sign", "data.txt", "data.p7s")]

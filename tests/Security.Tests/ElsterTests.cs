@@ -19,7 +19,7 @@ using static Security.Tests.TestSupport;
 namespace Security.Tests
 {
     /// <summary>
-    /// Jobs E2-E4 on a data path made here (key store by openssl), sending through the ERiC
+    /// The data server, transmission and ELStAM commands on a data path made here (key store by openssl), sending through the ERiC
     /// stand-in; the dialogs are driven from a second thread (fields set, buttons pressed).
     /// </summary>
     public class ElsterTests : IDisposable
@@ -168,7 +168,7 @@ namespace Security.Tests
             return result;
         }
 
-        // ---------------------------------------------------------------- E2 data server
+        // ---------------------------------------------------------------- data server
 
         [Fact]
         public void DataServerCommandsReadAndWriteTheCompanyData()
@@ -220,7 +220,7 @@ namespace Security.Tests
                 Assert.Equal(expected, DataServerTools.CertificateTypeIsValid(ConfigDataProvider.Create(dataServer)));
         }
 
-        // ---------------------------------------------------------------- E3 transmission
+        // ---------------------------------------------------------------- transmission
 
         [Fact]
         public void TransmitAsksThePinAndReportsTheFailedSend()
@@ -326,7 +326,7 @@ namespace Security.Tests
             Assert.Contains("from the outbox", output);
         }
 
-        // ---------------------------------------------------------------- E4 ELStAM
+        // ---------------------------------------------------------------- ELStAM
 
         const string Ticket = "<AenderungslistenAbholung><Anforderungsticket>T-4711</Anforderungsticket></AenderungslistenAbholung>";
         const string Employer = "<AenderungslistenAbholung><Arbeitgebersteuernummer>9198011310010</Arbeitgebersteuernummer></AenderungslistenAbholung>";

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    /// <summary>Job E1 through `eric LIBDIR ...`, on the ERiC stand-in copied into a folder of its own.</summary>
+    /// <summary>`eric LIBDIR ...`, on the ERiC stand-in copied into a folder of its own.</summary>
     public class EricTests : IDisposable
     {
         const string Case = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Elster xmlns=\"http://www.elster.de/elsterxml/schema/v11\"><TransferHeader version=\"11\">"

@@ -16,7 +16,7 @@ namespace Security.Tests
 {
     public class FrameTests
     {
-        // A1: a mapped screen opens its topic; an unknown one warns and opens the default help.
+        // `help`: a mapped screen opens its topic; an unknown one warns and opens the default help.
         [Theory]
         [InlineData("Security.FrameExample.ExampleView", "topic 10)", false)]
         [InlineData("No.Such.View", "topic 0)", true)]
@@ -36,7 +36,7 @@ namespace Security.Tests
             Assert.Equal(10, items["Security.FrameExample.ExampleView"].Topic);
         }
 
-        // A2, in a process of its own: the session is a singleton, its fragments folder sits beside the program
+        // `session-init`, in a process of its own: the session is a singleton, its fragments folder sits beside the program
         [Fact]
         public void SessionInitLoadsTheFragmentsFolder()
         {
@@ -44,7 +44,6 @@ namespace Security.Tests
             Assert.Contains("session initialized: True", Spawn(0, null, null, "session-init"));
         }
 
-        // A3
         [Fact]
         public void PresenterExampleRunsEveryStep()
         {
@@ -57,7 +56,6 @@ namespace Security.Tests
             Assert.Contains("in work item items False", output);
         }
 
-        // A4
         [Fact]
         public void TranslatorServiceTranslatesBothWaysAndRefusesOtherTypes()
         {

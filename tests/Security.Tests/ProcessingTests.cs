@@ -83,7 +83,7 @@ namespace Security.Tests
     {
     }
 
-    /// <summary>Jobs R1-R4 against the stand-in router and the rules they rest on.</summary>
+    /// <summary>`request`, `send-invoice`, `actions` and `remote-sign` against the stand-in router and the rules they rest on.</summary>
     [Collection("Services")]
     public class ProcessingTests
     {

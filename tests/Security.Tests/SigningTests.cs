@@ -40,7 +40,7 @@ namespace Security.Tests
         }
     }
 
-    /// <summary>Jobs S1-S5 and X1 and the mail rules they rest on.</summary>
+    /// <summary>Signing with a stored key, S/MIME, the signer store and the mail rules they rest on.</summary>
     public class SigningTests : IClassFixture<SigningData>, IDisposable
     {
         readonly SigningData data;

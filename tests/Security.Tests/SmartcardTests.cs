@@ -121,7 +121,7 @@ namespace Security.Tests
         }
     }
 
-    /// <summary>Jobs K1-K4 and K6 (`cards`, `card-pin`, `card-sign`, `card-service`, `check-install`) and the rules they rest on.</summary>
+    /// <summary>`cards`, `card-pin`, `card-sign`, `card-service`, `check-install` and the rules they rest on.</summary>
     public class SmartcardTests : IClassFixture<SmartcardHost>
     {
         readonly SmartcardHost host;

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    /// <summary>Jobs T1-T3 and the rules of the Tix envelope, the reply check and the client's helpers.</summary>
+    /// <summary>`tix-account`, `tix`, `tix-bookings` and the rules of the Tix envelope, the reply check and the client's helpers.</summary>
     [Collection("Services")]
     public class TixTests
     {

@@ -68,7 +68,7 @@ namespace Security.Tests
         }
     }
 
-    /// <summary>Jobs C4-C10 (`verify`, `verify-cert`, `ocsp`, `attr-cert`, `trust`, `create-cert`, `hash`) and the rules they rest on.</summary>
+    /// <summary>`verify`, `verify-cert`, `ocsp`, `attr-cert`, `trust`, `create-cert`, `hash` and the rules they rest on.</summary>
     public class VerifyTests : IClassFixture<VerifyData>
     {
         readonly VerifyData data;

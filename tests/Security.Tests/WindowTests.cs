@@ -10,7 +10,7 @@ using static Security.Tests.TestSupport;
 
 namespace Security.Tests
 {
-    /// <summary>Jobs W1-W3 (`view-cert`, `view-asn1`, `pin-dialog`) and the rules of the PIN dialog's controls.</summary>
+    /// <summary>`view-cert`, `view-asn1`, `pin-dialog` and the rules of the PIN dialog's controls.</summary>
     public class WindowTests : IClassFixture<CryptoData>
     {
         readonly CryptoData data;
