@@ -1,5 +1,0 @@
-namespace AlleLio.Cryptography
-{
-    using AlleLio.Base;
-    using AlleLio.Cryptography.X509;
-}
