@@ -1,5 +1,5 @@
 // Stand-in for CTPCSC32.DLL, the CT-API driver of SCM Microsystems' PIN-pad readers, which can't be had
-// here (006_AlleLio/src/Cryptography/SmartCard/Ctapi/CtapiReader.cs imports it, then CT32.DLL,
+// here (AlleLio/Cryptography/SmartCard/Ctapi/CtapiReader.cs imports it, then CT32.DLL,
 // CTRSCT32.DLL and CHYCTAPISP.DLL). Like such a driver it sits on PC/SC: it exports CT_init, CT_data and
 // CT_close and works the reader through libpcsclite (pcscd, e.g. the virtual reader of vsmartcard-vpcd
 // with the card of stubs/SeccosCard).

@@ -1,6 +1,6 @@
 // Stand-in for ericapi.dll / libericapi.so, the ERiC library (ELSTER Rich Client) of the German tax
 // administration, which can't be had here. It exports the functions that
-// 007_LannetraComponentsEricWrapperNat/src/EricNativeBindings.cs calls, with ERiC's result codes, and
+// Lannetra/Components/EricWrapper/NativeBindings/EricNativeBindings.cs calls, with ERiC's result codes, and
 // does the public, small parts of the work itself:
 //  - return buffers, settings kept in memory, progress/log/PDF callbacks, eric.log in the log path;
 //  - checks: IBAN (country, length, mod 97), BIC form, identification number (digit rules and ISO 7064
