@@ -90,18 +90,18 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
             } 
             else
             {
-                string doll = "";
+                string serviceDll = "";
                 try
                 {
-                    doll = rkstart.GetValue("ServiceDll") as string;
-                    DllResource dr = new DllResource(doll);
+                    serviceDll = rkstart.GetValue("ServiceDll") as string;
+                    DllResource dr = new DllResource(serviceDll);
                     // The string resource read from the service DLL serves as the name; any
                     // failure keeps the fallback.
                     serviceName = dr.GetValue(1);
                 }
                 catch (Exception ex)
                 {
-                    EventLogger.WriteWarning("Das Laden der Dll " + doll + " ist fehlgeschlagen.", ex);
+                    EventLogger.WriteWarning("Das Laden der Dll " + serviceDll + " ist fehlgeschlagen.", ex);
                     return serviceName;
                 }
             }
