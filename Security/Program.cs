@@ -5,7 +5,7 @@ using System.Linq;
 namespace Security
 {
     /// <summary>
-    /// The start of Security: one typed command per job (shared/JOBS.md).
+    /// The start of Security: one typed command per job (listed in the README).
     /// Each part adds its commands in its own Program.*.cs file.
     /// </summary>
     public static partial class Program

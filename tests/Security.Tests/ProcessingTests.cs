@@ -16,7 +16,7 @@ namespace Security.Tests
 {
     /// <summary>
     /// The stand-in router and Tix server (stubs/Servers) on 127.0.0.1 in this process, a home of its own for the
-    /// program runs with client "c1"'s key and a second key "other" in its Mono store (certmgr, as DESIGN.md says),
+    /// program runs with client "c1"'s key and a second key "other" in its Mono store (certmgr, as the README says),
     /// and the service's own key. The clients run in their own processes (Security.exe).
     /// </summary>
     public class ServicesFixture : TestFolder
