@@ -198,33 +198,16 @@ namespace AlleLio.Cryptography
 
 			for (;key.Length > position && key[position] == 0 ; position++) ;
 
-			if (key.Length > position + 1 && key[position] == 0x30)
+			// An RSAPublicKey sequence: its first INTEGER is the modulus.
+			if (key.Length > position && key[position] == 0x30)
 			{
-				position++;
-				ReadDerLength(key, ref position);
-				if (key.Length > position + 1 && key[position] == 0x02)
-				{
-					position++;
-					int length = ReadDerLength(key, ref position);
-					int end = Math.Min(key.Length, position + length);
-					for (; end > position && key[position] == 0; position++) ;
-					return Math.Max(0, 8 * (end - position));
-				}
+				byte[] rsaKey = new byte[key.Length - position];
+				Array.Copy(key, position, rsaKey, 0, rsaKey.Length);
+				key = TLVNode.Create(rsaKey).ChildNodes[0].Value;
+				for (position = 0; key.Length > position && key[position] == 0; position++) ;
 			}
 
 			return (8 * (key.Length - position));
-		}
-
-		private static int ReadDerLength(byte[] data, ref int position)
-		{
-			int length = position < data.Length ? data[position++] : 0;
-			if (length < 0x80)
-				return length;
-			int count = length & 0x7F;
-			length = 0;
-			for (int i = 0; i < count && position < data.Length; i++)
-				length = (length << 8) | data[position++];
-			return length;
 		}
 
 		private static string GetHashMethod(TLVNode digest)
