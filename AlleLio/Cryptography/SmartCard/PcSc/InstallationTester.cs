@@ -27,7 +27,7 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
                 string serviceName = GetSmartcardServiceName();
                 System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController(serviceName);
 
-                if (!IsServiceRunning(sc))
+                if (!SmartCardServiceRunning)
                 {
                     try
                     {
@@ -50,18 +50,6 @@ namespace AlleLio.Cryptography.SmartCard.PcSc
                         EventLogger.WriteError("Der Service " + serviceName + " konnte nicht gestartet werden.", ex);
                     }
                 }
-            }
-        }
-
-        private static bool IsServiceRunning(System.ServiceProcess.ServiceController sc)
-        {
-            try
-            {
-                return sc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
-            }
-            catch (Exception)
-            {
-                return false;
             }
         }
 
