@@ -671,6 +671,8 @@ namespace AlleLio.Cryptography
 
             // Felder setzen.
             i_Type = typeBytes;
+            // Without a length (indefinite form) the value ends at the end-of-contents marker.
+            i_indefiniteLength = totalLength == null;
             // Value prüfen und wenn nötig auch parsen.
             if (Constructed)
             {
@@ -866,9 +868,8 @@ namespace AlleLio.Cryptography
                 int offs = 0;
                 do
                 {
-                    // The check uses <= 2, so a buffer of exactly the two terminator bytes is
-                    // rejected as well.
-                    if (derValues.Length <= 2)
+                    // A buffer of exactly the two terminator bytes ends the value below.
+                    if (derValues.Length < 2)
                         throw new Exception("An TLV node with indefinite length must contain at least two zero bytes in the value area");
 
                     if (derValues[0] == 0x00 && derValues[1] == 0x00)    // Gekapselter Wert: fertig.

@@ -111,6 +111,7 @@ namespace Security.Tests
         [InlineData("C00100", "TLVNode", "C00100")]
         [InlineData("1F2200", "TLVNode", "1F2200")]
         [InlineData("3080050000000000", "AsnSequence", "30020500")]
+        [InlineData("308005000000", "AsnSequence", "30020500")]
         [InlineData("04820003414243", "AsnOctetString", "0403414243")]
         public void DerTagsChooseTheClassAndReencode(string der, string type, string reencoded)
         {
