@@ -424,12 +424,12 @@ namespace AlleLio.Cryptography
 
 					// Entweder hat es das BasicConstraints.CA - Bit,
 					// oder es hat zumindest die KeyCertSign - Eigenschaft. 
-					if((basicConstraints != null && basicConstraints.CA == false) || 
-						(basicConstraints == null && keyUsage != null && keyUsage.KeyCertSign == false)
+					if((basicConstraints != null && basicConstraints.CA == true) || 
+						(basicConstraints == null && keyUsage != null && keyUsage.KeyCertSign == true)
 						) 
-						return false;
+						return true;
 				}
-				return true;
+				return false;
 			}
 		}
 

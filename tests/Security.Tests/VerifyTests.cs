@@ -145,10 +145,11 @@ namespace Security.Tests
         [InlineData("ee.pem", 0, "trustable:     yes", "path:          OK")]
         [InlineData("expired.pem", 1, "error: Das Zertifikat ist nicht mehr gültig.", "Anna Abgelaufen: NotOK; hash OK, in validity no")]
         [InlineData("eebad.pem", 1, "error: Das Zertifikat des Ausstellers hat nicht die Berechtigung Zertifikate auszustellen.", "trustable:     no")]
+        [InlineData("eenoca.pem", 1, "error: Das Zertifikat des Ausstellers hat nicht die Berechtigung Zertifikate auszustellen.", "trustable:     no")]
         public void VerifyCertChecksThePath(string file, int result, params string[] expected)
         {
             string output;
-            Assert.Equal(result, Run(out output, "verify-cert", data[file], data["badca.pem"]));
+            Assert.Equal(result, Run(out output, "verify-cert", data[file], data["badca.pem"], data["noca.pem"]));
             foreach (string text in expected)
                 Assert.Contains(text, output);
         }

@@ -35,6 +35,8 @@ basicConstraints=critical,CA:TRUE
 keyUsage=critical,nonRepudiation
 [eeku]
 keyUsage=critical,digitalSignature,keyEncipherment
+[noca]
+subjectKeyIdentifier=hash
 EOF
 for k in root sub ee other; do openssl genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:2048 -out $k.key 2>/dev/null; done
 openssl genpkey -genparam -algorithm DSA -pkeyopt dsa_paramgen_bits:2048 -out dsa.param 2>/dev/null
@@ -62,6 +64,8 @@ cert foreign ee.key "/C=DE/O=Verify/CN=Frieda Fremd" foreign sub sub.key 0x1008
 cert responder other.key "/C=DE/O=Fremd/CN=Fremder OCSP-Dienst" ca self - 9
 cert badca sub.key "/C=DE/O=Verify/CN=Verify Bad CA" badca root root.key 3
 cert eebad ee.key "/C=DE/O=Verify/CN=Berta Bad" plain badca sub.key 0x1009
+cert noca sub.key "/C=DE/O=Verify/CN=Verify Ohne CA" noca root root.key 7
+cert eenoca ee.key "/C=DE/O=Verify/CN=Nora Ohne" plain noca sub.key 0x100C
 cert rootpl root.key "/C=DE/O=Verify/CN=Verify Root PL0" rootpl self - 4
 cert subpl sub.key "/C=DE/O=Verify/CN=Verify Sub PL" ca rootpl root.key 5
 cert eepl ee.key "/C=DE/O=Verify/CN=Paul Pfad" plain subpl sub.key 0x100A
