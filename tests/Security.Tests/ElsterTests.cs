@@ -181,6 +181,9 @@ namespace Security.Tests
             Assert.Contains("Steuernummer = 9198011310010", Run(0, "elster-field", data, "LG", G1, "Steuernummer"));
             Assert.Contains("Kz81 = 1000", Run(0, "elster-field", data, "lg", G1, "Kz81", "1000"));
             Assert.Equal("<Steuernummer>9198011310010</Steuernummer><Kz81>1000</Kz81>", Run(0, "elster-taxdata", data, "lg", G1).Trim());
+            // a company file that can't be written (here a folder in its place): the write fails, not silently
+            Directory.CreateDirectory(Path.Combine(data, "Elster", "TaxData", "lg", G2 + ".xml"));
+            Run(1, "elster-field", data, "lg", G2, "Kz81", "1000");
             Assert.Contains(": valid", Run(0, "elster-cert-valid", data, "lg"));
         }
 

@@ -115,13 +115,14 @@ namespace Lannetra.Components.ElsterDataServerUtilities
 
             using (var path26Server = DataServerProvider.GetInitializedDataServer(path,appId))
             {
-                // Any error code and message from the write are discarded, so a failed write goes
-                // unnoticed by the caller.
+                // A failed write is thrown with its error code and message.
                 if (path26Server is null==false)
                 {
                     ElsterDbDeclarations.ErrorCode ret;
                     string errorMsg;
                     path26Server.SetSingleTaxDataField(guid.ToString(), field, value, out ret, out errorMsg);
+                    if (ret != ElsterDbDeclarations.ErrorCode.NoError)
+                        throw new InvalidOperationException(ret + ": " + errorMsg);
                 }
             }
         }
