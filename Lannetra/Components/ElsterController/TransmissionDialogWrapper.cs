@@ -81,7 +81,10 @@ namespace Lannetra.Components.ElsterController
                         dialog.ShowDialog();
                     });
 
-                transmissionTaskInitialized.WaitOne();
+                // A dialog thread that fails before Shown ends its task instead of setting the event.
+                WaitHandle.WaitAny(new[] { transmissionTaskInitialized, ((IAsyncResult)_transmissionDialogTask).AsyncWaitHandle });
+                if (_transmissionDialogTask.IsFaulted)
+                    _transmissionDialogTask.GetAwaiter().GetResult();
                 // Returns once sending is done while the dialog stays open;
                 // BlockUntilDialogIsClosed waits for the window itself.
                 transmissionTask?.Wait();
