@@ -1296,9 +1296,8 @@ namespace AlleLio.Cryptography
         {
             if (this.i_SignParams == null)
                 return null;
-            // The certificate from SignParameters is used. When it is null, the private Sign
-            // throws ArgumentNullException.
-            return Sign(this.i_SignParams.Certificate, data, name).Binary;
+            // Signs as Sign(data, name) does: with auto-select, each qualified certificate is tried.
+            return Sign(data, name).Binary;
         }
 
         /// <summary>
